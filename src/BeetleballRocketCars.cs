@@ -31,4 +31,20 @@ internal sealed record Packet(PacketKind Kind, int Preset = 0, uint Sequence = 0
                                RosterState Roster = null, ulong Generation = 0,
                                PredictedInput[] Inputs = null,
                                BallSnapshot[] Balls = null);
+
+/// <summary>
+/// A car slot as the host announces it. A value type, so rosters compare by value
+/// (SnapshotTransport.SameLayout); Generation changes whenever the slot is reassigned.
+/// </summary>
+internal readonly record struct CarIdentity(ulong Owner, ulong ObjectId, int Preset, ulong Generation);
+
+/// <summary>
+/// One sequenced input frame: Controls held for Ticks physics ticks.
+/// </summary>
+internal readonly record struct PredictedInput(uint Sequence, Controls Controls, int Ticks);
+
+// Both enums travel as one byte, so their values are part of the wire format: append only.
+internal enum PacketKind : byte { Hello, Input, Snapshot, Roster, Leave, Rejected, Observe, Refill, Reset }
+
+internal enum SnapshotRole : byte { Correction, Visuals, Pads }
 }

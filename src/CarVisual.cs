@@ -205,7 +205,7 @@ internal static class CarVisual
                 var bytes = File.ReadAllBytes(path);
                 // The header must carry the PNG signature; width and height are read big-endian
                 // from bytes 16 to 23 and capped at 4096 before decoding.
-                if (bytes.Length < 24 || !bytes.AsSpan(0, 8).SequenceEqual([137, 80, 78, 71, 13, 10, 26, 10]))
+                if (bytes.Length < 24 || !bytes.AsSpan(0, 8).SequenceEqual((ReadOnlySpan<byte>)[137, 80, 78, 71, 13, 10, 26, 10]))
                     throw new InvalidDataException("Invalid car texture.");
                 var width = BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16, 4));
                 var height = BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(20, 4));

@@ -237,7 +237,7 @@ internal static class Protocol
                     // Role rules are checked after all bytes are read, so size and duplicate
                     // errors are caught first.
                     if (!ValidSnapshot(role, cars, pads)) return false;
-                    result = new(kind, 0, 0, default!, tick, unlimited == 1, cars, pads, revision, role, balls: balls);
+                    result = new(kind, 0, 0, default!, tick, unlimited == 1, cars, pads, revision, role, Balls: balls);
                     break;
                 case PacketKind.Roster:
                     var rosterRevision = r.ReadUInt64();

@@ -29,7 +29,7 @@ internal static class SnapshotTransport
             // Dense information belongs with the recipient-local car. Bundling
             // two full remote poses plus complete pad/ball state makes an
             // otherwise valid correction exceed the datagram budget.
-            balls: local == default ? [] : balls?.OrderBy(b => (b.Position - local.State.Body.Position).LengthSquared)
+            Balls: local == default ? [] : balls?.OrderBy(b => (b.Position - local.State.Body.Position).LengthSquared)
                 .ThenBy(b => b.ObjectId).Take(3).ToArray());
     }
 
