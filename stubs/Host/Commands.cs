@@ -130,35 +130,32 @@ internal static class Commands
     {
         if (!float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float value)) return "usage: pad CONTROL VALUE";
         Gamepad pad = Gamepad.current!;
-        (AxisControl Control, float Sign)? target = name switch
+        AxisControl? control = name switch
         {
-            "ButtonSouth" => (pad.buttonSouth, 1),
-            "ButtonEast" => (pad.buttonEast, 1),
-            "ButtonWest" => (pad.buttonWest, 1),
-            "ButtonNorth" => (pad.buttonNorth, 1),
-            "LeftShoulder" => (pad.leftShoulder, 1),
-            "RightShoulder" => (pad.rightShoulder, 1),
-            "LeftTrigger" => (pad.leftTrigger, 1),
-            "RightTrigger" => (pad.rightTrigger, 1),
-            "LeftStickPress" => (pad.leftStickButton, 1),
-            "RightStickPress" => (pad.rightStickButton, 1),
-            "Start" => (pad.startButton, 1),
-            "Select" => (pad.selectButton, 1),
-            "DpadUp" => (pad.dpad.up, 1),
-            "DpadDown" => (pad.dpad.down, 1),
-            "DpadLeft" => (pad.dpad.left, 1),
-            "DpadRight" => (pad.dpad.right, 1),
-            "LeftStickUp" => (pad.leftStick.y, 1),
-            "LeftStickDown" => (pad.leftStick.y, -1),
-            "LeftStickLeft" => (pad.leftStick.x, -1),
-            "LeftStickRight" => (pad.leftStick.x, 1),
-            "RightStickUp" => (pad.rightStick.y, 1),
-            "RightStickDown" => (pad.rightStick.y, -1),
-            "RightStickLeft" => (pad.rightStick.x, -1),
-            "RightStickRight" => (pad.rightStick.x, 1),
+            "ButtonSouth" => pad.buttonSouth,
+            "ButtonEast" => pad.buttonEast,
+            "ButtonWest" => pad.buttonWest,
+            "ButtonNorth" => pad.buttonNorth,
+            "LeftShoulder" => pad.leftShoulder,
+            "RightShoulder" => pad.rightShoulder,
+            "LeftTrigger" => pad.leftTrigger,
+            "RightTrigger" => pad.rightTrigger,
+            "LeftStickPress" => pad.leftStickButton,
+            "RightStickPress" => pad.rightStickButton,
+            "Start" => pad.startButton,
+            "Select" => pad.selectButton,
+            "DpadUp" => pad.dpad.up,
+            "DpadDown" => pad.dpad.down,
+            "DpadLeft" => pad.dpad.left,
+            "DpadRight" => pad.dpad.right,
+            "LeftStickUp" or "LeftStickDown" => pad.leftStick.y,
+            "LeftStickLeft" or "LeftStickRight" => pad.leftStick.x,
+            "RightStickUp" or "RightStickDown" => pad.rightStick.y,
+            "RightStickLeft" or "RightStickRight" => pad.rightStick.x,
             _ => null
         };
-        if (target is not (AxisControl control, float sign)) return $"unknown pad control {name}";
+        if (control == null) return $"unknown pad control {name}";
+        float sign = name.Contains("Stick") && (name.EndsWith("Down") || name.EndsWith("Left")) ? -1 : 1;
         control.Set(value * sign);
         return null;
     }
@@ -208,7 +205,7 @@ internal static class Commands
     {
         Program.Safe("OnDeinitializeMelon", Program.Mod.OnDeinitializeMelon);
         Actors();
-        Console.WriteLine($"patches={Harmony.GetAllPatchedMethods().Count()}");
+        Console.WriteLine($"patches={Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m) is { } p && p.Prefixes.Count + p.Postfixes.Count + p.Transpilers.Count + p.Finalizers.Count > 0)}");
         Scene.Network.Shutdown();
         Program.Quit = true;
         return null;

@@ -26,10 +26,10 @@ internal sealed record Options(string UserData, int? HostPort, int? JoinPort, st
             else if (args[i] is "--user-data" or "--host" or "--join" or "--address" or "--name" or "--bots" && i + 1 < args.Length) values[args[i]] = args[++i];
             else return null;
         }
-        int? Port(string key) => values.TryGetValue(key, out string? text) ? int.TryParse(text, out int port) && port is > 0 and < 65536 ? port : throw new ArgumentException($"{key}: not a port: {text}") : null;
+        int? Number(string key, int max) => values.TryGetValue(key, out string? text) ? int.TryParse(text, out int n) && n >= 0 && n <= max ? n : throw new ArgumentException($"{key}: {text} is out of range") : null;
         if (!values.TryGetValue("--user-data", out string? dir) || values.ContainsKey("--host") && values.ContainsKey("--join")) return null;
-        return new(Path.GetFullPath(dir), Port("--host"), Port("--join"), values.GetValueOrDefault("--address", "127.0.0.1"), values.GetValueOrDefault("--name"),
-            native, int.Parse(values.GetValueOrDefault("--bots", "0")));
+        return new(Path.GetFullPath(dir), Number("--host", 65535), Number("--join", 65535), values.GetValueOrDefault("--address", "127.0.0.1"), values.GetValueOrDefault("--name"),
+            native, Number("--bots", 16) ?? 0);
     }
 }
 
@@ -56,10 +56,10 @@ internal static class Program
         Keyboard.current = new();
         Mouse.current = new();
         Gamepad.current = new();
-        Scene = new(options);
-        if (!Scene.Connect()) { Console.WriteLine("error: could not start the network session"); return 1; }
         Mod = LoadMod(Path.Combine(options.UserData, "Mods", "BeetleballRocketCars.dll"));
         Safe("OnInitializeMelon", Mod.OnInitializeMelon);
+        Scene = new(options);
+        if (!Scene.Connect()) { Console.WriteLine("error: could not start the network session"); return 1; }
         new Thread(() =>
         {
             while (Console.ReadLine() is string line) input.Add(line);

@@ -14,11 +14,15 @@ namespace BeetleballHost;
 internal sealed class Scene
 {
     const float Half = 40, Step = 0.02f;
+    const string LobbyMessage = "beetleballhost.lobby";
     readonly Options options;
     readonly List<GameObject> objects = [];
     readonly Dictionary<ulong, BeetleActor> players = [];
     readonly List<BeetleActor> bots = [];
-    float fixedTime;
+    readonly Dictionary<ulong, string> names = [];
+    CustomMessagingManager? lobbyChannel;
+    float fixedTime, nextLobby;
+    ulong localId;
     bool unloaded;
 
     internal Scene(Options options)
@@ -66,7 +70,6 @@ internal sealed class Scene
             bot.name = "Bot Beetle " + i;
             bots.Add(bot);
         }
-        Roster([NetworkManager.ServerClientId]);
     }
 
     internal NetworkManager Network { get; }
@@ -77,7 +80,8 @@ internal sealed class Scene
     /// <summary>Every spawned beetle, players by owner then bots.</summary>
     internal IEnumerable<BeetleActor> Beetles => players.OrderBy(p => p.Key).Select(p => p.Value).Concat(bots).Where(b => b != null);
 
-    internal BeetleActor? Local => players.GetValueOrDefault(Network.LocalClientId);
+    /// <summary>The beetle of this process's player (the client id it had in the session, once it has left).</summary>
+    internal BeetleActor? Local => players.GetValueOrDefault(localId);
 
     GameObject Add(GameObject go)
     {
@@ -85,11 +89,17 @@ internal sealed class Scene
         return go;
     }
 
-    /// <summary>--host starts the session at once; --join waits up to 10 s for the host's answer and its list of players.</summary>
+    /// <summary>
+    /// Offline or with --host the host's beetle is there at once; --join waits up to 10 s for the host's answer and its
+    /// list of players.
+    /// </summary>
     internal bool Connect()
     {
-        if (options.HostPort is int host) return Network.StartHost(host);
-        if (options.JoinPort is not int join) return true;
+        if (options.JoinPort is not int join)
+        {
+            Roster([NetworkManager.ServerClientId]);
+            return options.HostPort is not int host || Network.StartHost(host);
+        }
         if (!Network.StartClient(join)) return false;
         for (int i = 0; i < 1000 && !(Network.IsListening && Network.ConnectedClientsIds.Contains(Network.LocalClientId)); i++)
         {
@@ -98,6 +108,7 @@ internal sealed class Scene
         }
         if (!Network.IsListening) return false;
         Console.WriteLine($"[Host] joined as client {Network.LocalClientId}");
+        localId = Network.LocalClientId;
         Roster(Network.ConnectedClientsIds);
         return true;
     }
@@ -122,10 +133,52 @@ internal sealed class Scene
             changed = true;
         }
         if (!changed) return;
-        LobbyPlayerDataManager lobby = LobbyPlayerDataManager.Instance!;
-        foreach (ulong id in players.Keys) lobby.AddPlayer(id.ToString(), id == Network.LocalClientId && options.Name != null ? options.Name : id == 0 ? "Host" : "Player " + id);
+        foreach (ulong id in players.Keys) names.TryAdd(id, id == localId && options.Name != null ? options.Name : id == 0 ? "Host" : "Player " + id);
+        Profiles();
         MatchDataManager.Instance!.ActiveMatch!.players = players.OrderBy(p => p.Key).Select(p => new MatchData.Player { Id = p.Key.ToString(), Team = p.Value.Team })
             .Concat(bots.Select(b => new MatchData.Player { Id = "bot" + b.NetworkObjectId, BotName = b.name, Team = b.Team })).ToArray();
+    }
+
+    /// <summary>
+    /// The game's lobby shares the players' display names: each process sends the names it knows once a second (a
+    /// client to the host, the host to every client) over a named message of its own, beside the mod's.
+    /// </summary>
+    unsafe void Lobby()
+    {
+        CustomMessagingManager messaging = Network.CustomMessagingManager;
+        if (messaging != lobbyChannel)
+        {
+            lobbyChannel = messaging;
+            messaging.RegisterNamedMessageHandler(LobbyMessage, (Action<ulong, FastBufferReader>)Heard);
+            nextLobby = 0;
+        }
+        if (Time.unscaledTime < nextLobby) return;
+        nextLobby = Time.unscaledTime + 1;
+        if (options.Name != null) names[localId] = options.Name;
+        Profiles();
+        byte[] table = System.Text.Encoding.UTF8.GetBytes(string.Join('\n', names.Select(n => $"{n.Key}\t{n.Value.ReplaceLineEndings(" ")}")));
+        foreach (ulong to in Network.IsHost ? Network.ConnectedClientsIds.Where(id => id != localId) : [NetworkManager.ServerClientId])
+        {
+            using FastBufferWriter writer = new(table.Length, Unity.Collections.Allocator.Temp);
+            fixed (byte* bytes = table) writer.WriteBytesSafe(bytes, table.Length);
+            messaging.SendNamedMessage(LobbyMessage, to, writer);
+        }
+    }
+
+    void Heard(ulong sender, FastBufferReader reader)
+    {
+        byte[] table = new byte[reader.Length];
+        reader.ReadBytesSafe(ref table, table.Length);
+        foreach (string[] row in System.Text.Encoding.UTF8.GetString(table).Split('\n').Select(line => line.Split('\t', 2)))
+        {
+            if (row.Length == 2 && ulong.TryParse(row[0], out ulong id) && id != localId && (Network.IsHost ? id == sender : sender == NetworkManager.ServerClientId)) names[id] = row[1];
+        }
+        Profiles();
+    }
+
+    void Profiles()
+    {
+        foreach ((ulong id, string name) in names) LobbyPlayerDataManager.Instance?.AddPlayer(id.ToString(), name);
     }
 
     BeetleActor Beetle(ulong owner, ulong objectId, TeamType team, Vector3 at)
@@ -147,8 +200,11 @@ internal sealed class Scene
 
     /// <summary>
     /// One frame as the engine runs it: input, network, the mod's and the game's Update, the fixed steps that fell due
-    /// (the mod's, the beetles', then rigidbody motion), LateUpdate, the player camera and OnGUI.
+    /// (the mod's, the beetles', then rigidbody motion), LateUpdate, the player camera and OnGUI, which alone sees a click.
     /// </summary>
+    // Taken after the mod's start, which may reset entries that the file still holds.
+    DateTime preferencesWritten = File.GetLastWriteTimeUtc(MelonLoader.MelonPreferences.FilePath);
+
     internal void Frame(float dt)
     {
         Time.deltaTime = Time.unscaledDeltaTime = dt;
@@ -157,7 +213,18 @@ internal sealed class Scene
         Mouse.current?.Update();
         Gamepad.current?.Update();
         Program.Safe("NetworkManager.Poll", Network.Poll);
-        if (Network.IsListening && !unloaded) Roster(Network.ConnectedClientsIds);
+        // As MelonLoader does, an edit of the preferences file is read back into the entries.
+        DateTime written = File.GetLastWriteTimeUtc(MelonLoader.MelonPreferences.FilePath);
+        if (written != preferencesWritten) { preferencesWritten = written; Program.Safe("MelonPreferences.Load", MelonLoader.MelonPreferences.Load); }
+        if (Network.IsListening && !unloaded)
+        {
+            localId = Network.LocalClientId;
+            Program.Safe("Scene", () =>
+            {
+                Roster(Network.ConnectedClientsIds);
+                Lobby();
+            });
+        }
         Program.Safe("OnUpdate", Program.Mod.OnUpdate);
         foreach (PauseMenu menu in Object.FindObjectsOfType<PauseMenu>()) Program.Safe("PauseMenu.Update", menu.Update);
         foreach (BeetleActor beetle in Beetles.ToArray()) Program.Safe("BeetleActor.Update", beetle.Update);
@@ -174,11 +241,12 @@ internal sealed class Scene
         if (Camera != null && Camera.isActiveAndEnabled) Program.Safe("PlayerCamera.LateUpdate", Camera.LateUpdate);
         GUI.BeginFrame();
         Program.Safe("OnGUI", Program.Mod.OnGUI);
+        GUI.PendingClicks.Clear();
     }
 
     /// <summary>
     /// Plain rigidbody motion: gravity, velocity and spin (constrained axes held), and a stop with friction on the floor
-    /// for a body that comes down onto it from above while over it; off the floor it falls freely.
+    /// for a body over it that comes down onto it or sinks less than half a unit into it; off the floor it falls freely.
     /// </summary>
     static void Move(Rigidbody body)
     {
@@ -194,7 +262,7 @@ internal sealed class Scene
         if (spin.sqrMagnitude > 1e-10f) body.rotation = Quaternion.AngleAxis(spin.magnitude * Step * Mathf.Rad2Deg, spin.normalized) * body.rotation;
         float bottom = Bottom(body);
         Vector3 at = body.position;
-        if (bottom < 0 && before >= -0.05f && Mathf.Abs(at.x) <= Half && Mathf.Abs(at.z) <= Half)
+        if (bottom < 0 && before > -0.5f && Mathf.Abs(at.x) <= Half && Mathf.Abs(at.z) <= Half)
         {
             body.position = at - new Vector3(0, bottom, 0);
             velocity.y = Mathf.Max(velocity.y, 0);
@@ -221,8 +289,8 @@ internal sealed class Scene
         foreach (GameObject go in objects) Object.Destroy(go);
         objects.Clear();
         players.Clear();
-        unloaded = true;
         bots.Clear();
+        unloaded = true;
         MatchDataManager.Instance = null;
         LobbyPlayerDataManager.Instance = null;
     }
