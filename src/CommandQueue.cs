@@ -25,8 +25,7 @@ internal sealed class CommandQueue
         var accepted = false;
         foreach (var input in inputs)
         {
-            // Ticks outside 1..12 could not be acknowledged in a snapshot's AppliedTicks byte.
-            if (input.Ticks is < 1 or > 12 || newest is { } last && !Protocol.Newer(input.Sequence, last))
+            if (newest is { } last && !Protocol.Newer(input.Sequence, last))
                 continue;
             newest = input.Sequence;
             queued.Enqueue(input);

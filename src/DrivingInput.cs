@@ -155,9 +155,6 @@ internal static class DrivingInput
     /// Rescaled so the stick reads 0 at the deadzone's edge and 1 at full deflection, with no
     /// jump where the deadzone ends.
     /// </summary>
-    static float Stick(float axis, float deadzone)
-    {
-        deadzone = Math.Clamp(deadzone, 0, 0.99f);
-        return axis > deadzone ? Math.Min(1, (axis - deadzone) / (1 - deadzone)) : 0;
-    }
+    static float Stick(float axis, float deadzone) =>
+        axis > deadzone ? Math.Min(1, (axis - deadzone) / (1 - deadzone)) : 0;
 }

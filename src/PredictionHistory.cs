@@ -13,10 +13,6 @@ internal sealed class PredictionHistory
 
     internal void Add(uint sequence, Controls controls, int ticks)
     {
-        // A sequence that does not advance has restarted, and the older entries would break the
-        // strictly increasing order an Input packet requires.
-        if (inputs.Count > 0 && !Protocol.Newer(sequence, inputs[^1].Sequence))
-            inputs.Clear();
         inputs.Add(new(sequence, controls, ticks));
         if (inputs.Count > Capacity)
             inputs.RemoveAt(0);

@@ -13,7 +13,7 @@ namespace Il2Cpp;
 
 public enum TeamType { Blue, Red }
 
-public enum GameMode { Quickplay, Ranked, CustomMatch }
+public enum GameMode { CustomMatch }
 
 public static class GameState
 {
@@ -22,15 +22,13 @@ public static class GameState
     public static State CurrentState { get; set; }
 }
 
+/// <summary>Only the velocity change that the mod applies.</summary>
 public struct ForceParams
 {
-    public enum Mode { Force, Impulse, VelocityChange, Acceleration }
-
     public Vector3 force;
     public bool isTorque;
-    public Mode mode;
 
-    public static ForceParams VelocityChange(Vector3 force) => new() { force = force, mode = Mode.VelocityChange };
+    public static ForceParams VelocityChange(Vector3 force) => new() { force = force };
 }
 
 public class BallHandling
@@ -42,6 +40,7 @@ public class BeetleActor : NetworkBehaviour
 {
     const float WalkSpeed = 4;
     Rigidbody? rb;
+    int updates;
 
     /// <summary>The beetle's rigidbody: the one assigned, else the one on its GameObject.</summary>
     public Rigidbody RB { get => rb ?? GetComponent<Rigidbody>(); set => rb = value; }
@@ -54,16 +53,8 @@ public class BeetleActor : NetworkBehaviour
 
     public void AddForce(ForceParams force)
     {
-        Rigidbody body = RB;
-        Vector3 change = force.mode switch
-        {
-            ForceParams.Mode.Force => force.force * (Time.fixedDeltaTime / body.mass),
-            ForceParams.Mode.Impulse => force.force * (1 / body.mass),
-            ForceParams.Mode.Acceleration => force.force * Time.fixedDeltaTime,
-            _ => force.force
-        };
-        if (force.isTorque) body.angularVelocity += change;
-        else body.linearVelocity += change;
+        if (force.isTorque) RB.angularVelocity += force.force;
+        else RB.linearVelocity += force.force;
     }
 
     /// <summary>The local player's own beetle walks along its forward and right from W/A/S/D; height speed is kept.</summary>
@@ -79,9 +70,7 @@ public class BeetleActor : NetworkBehaviour
 
     /// <summary>Counts frames: a body of its own, so that a Harmony patch of it has code to take over.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() => Updates++;
-
-    public int Updates { get; private set; }
+    public void Update() => updates++;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetToInitialState()
@@ -190,11 +179,6 @@ public class PlayerCamera : MonoBehaviour
     public LayerMask CollisionLayers { get; set; } = -1;
 
     protected internal override void Awake() => Instance = this;
-
-    protected internal override void OnDestroy()
-    {
-        if (ReferenceEquals(Instance, this)) Instance = null;
-    }
 
     /// <summary>The host calls it each frame while this is enabled: 4 behind and 2 above the local beetle, looking at it, at 60 degrees.</summary>
     public void LateUpdate()

@@ -1,8 +1,6 @@
 // Stand-in for Il2CppInterop (the IL2CPP bridge MelonLoader generates game assemblies with) and the Il2CppSystem.Type
 // it hands out: not Il2CppInterop; written from the mod's calls. Objects are plain managed objects here, so TryCast is a
 // managed cast, Pointer a unique counter and the arrays wrap managed arrays.
-using System.Collections;
-
 namespace Il2CppInterop.Runtime.InteropTypes
 {
     public class Il2CppObjectBase
@@ -19,7 +17,7 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
-    public class Il2CppArrayBase<T> : IEnumerable<T>
+    public class Il2CppArrayBase<T>
     {
         protected readonly T[] items;
 
@@ -30,10 +28,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public T this[int index] { get => items[index]; set => items[index] = value; }
 
         public T[] ToArray() => (T[])items.Clone();
-
-        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged

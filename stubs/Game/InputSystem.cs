@@ -2,7 +2,7 @@
 // controls): not the Input System; written from the mod's calls. The host creates the devices (Keyboard.current = new(),
 // likewise Mouse and Gamepad; null means no such device), sets control values with Set, and calls each device's
 // Update() once a frame before the mod's OnUpdate, so that wasPressedThisFrame is true only on the frame a control went
-// down. Stick directions are derived from the stick's axes; d-pad axes from its buttons.
+// down. The keyboard's Ctrl, Shift and Alt are derived from either side's key.
 using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem.Controls
@@ -37,18 +37,11 @@ namespace UnityEngine.InputSystem.Controls
         }
     }
 
-    public class KeyControl : ButtonControl
-    {
-        public KeyControl(Func<float>? derived = null) : base(derived) { }
-    }
-
     public class Vector2Control
     {
-        public Vector2Control(AxisControl x, AxisControl y) => (this.x, this.y) = (x, y);
+        public AxisControl x { get; } = new();
 
-        public AxisControl x { get; }
-
-        public AxisControl y { get; }
+        public AxisControl y { get; } = new();
 
         public Vector2 ReadValue() => new(x.ReadValue(), y.ReadValue());
 
@@ -59,34 +52,12 @@ namespace UnityEngine.InputSystem.Controls
         }
     }
 
-    public class StickControl : Vector2Control
+    public class DpadControl(ButtonControl up, ButtonControl down, ButtonControl left, ButtonControl right)
     {
-        public StickControl() : base(new(), new())
-        {
-            up = new(() => Math.Clamp(y.ReadValue(), 0, 1));
-            down = new(() => Math.Clamp(-y.ReadValue(), 0, 1));
-            left = new(() => Math.Clamp(-x.ReadValue(), 0, 1));
-            right = new(() => Math.Clamp(x.ReadValue(), 0, 1));
-        }
-
-        public ButtonControl up { get; }
-        public ButtonControl down { get; }
-        public ButtonControl left { get; }
-        public ButtonControl right { get; }
-    }
-
-    public class DpadControl : Vector2Control
-    {
-        public DpadControl(ButtonControl up, ButtonControl down, ButtonControl left, ButtonControl right)
-            : base(new(() => right.ReadValue() - left.ReadValue()), new(() => up.ReadValue() - down.ReadValue())) =>
-            (this.up, this.down, this.left, this.right) = (up, down, left, right);
-
-        public DpadControl() : this(new(), new(), new(), new()) { }
-
-        public ButtonControl up { get; }
-        public ButtonControl down { get; }
-        public ButtonControl left { get; }
-        public ButtonControl right { get; }
+        public ButtonControl up { get; } = up;
+        public ButtonControl down { get; } = down;
+        public ButtonControl left { get; } = left;
+        public ButtonControl right { get; } = right;
     }
 }
 
@@ -109,7 +80,7 @@ namespace UnityEngine.InputSystem
     {
         readonly List<ButtonControl> buttons = [];
 
-        protected T Add<T>(T button) where T : ButtonControl
+        protected ButtonControl Add(ButtonControl button)
         {
             buttons.Add(button);
             return button;
@@ -127,13 +98,13 @@ namespace UnityEngine.InputSystem
 
     public class Keyboard : InputDevice
     {
-        readonly Dictionary<Key, KeyControl> keys = [];
+        readonly Dictionary<Key, ButtonControl> keys = [];
 
         public Keyboard()
         {
             foreach (var key in Enum.GetValues<Key>().Where(k => k != Key.None))
-                keys[key] = Add(new KeyControl());
-            KeyControl Either(Key a, Key b) => Add(new KeyControl(() => MathF.Max(keys[a].ReadValue(), keys[b].ReadValue())));
+                keys[key] = Button();
+            ButtonControl Either(Key a, Key b) => Add(new ButtonControl(() => MathF.Max(keys[a].ReadValue(), keys[b].ReadValue())));
             ctrlKey = Either(Key.LeftCtrl, Key.RightCtrl);
             shiftKey = Either(Key.LeftShift, Key.RightShift);
             altKey = Either(Key.LeftAlt, Key.RightAlt);
@@ -141,11 +112,11 @@ namespace UnityEngine.InputSystem
 
         public static Keyboard? current { get; set; }
 
-        public KeyControl this[Key key] => keys[key];
+        public ButtonControl this[Key key] => keys[key];
 
-        public KeyControl ctrlKey { get; }
-        public KeyControl shiftKey { get; }
-        public KeyControl altKey { get; }
+        public ButtonControl ctrlKey { get; }
+        public ButtonControl shiftKey { get; }
+        public ButtonControl altKey { get; }
     }
 
     public class Mouse : InputDevice
@@ -159,8 +130,8 @@ namespace UnityEngine.InputSystem
         public ButtonControl middleButton { get; }
         public ButtonControl backButton { get; }
         public ButtonControl forwardButton { get; }
-        public Vector2Control scroll { get; } = new(new(), new());
-        public Vector2Control delta { get; } = new(new(), new());
+        public Vector2Control scroll { get; } = new();
+        public Vector2Control delta { get; } = new();
     }
 
     public class Gamepad : InputDevice
@@ -171,9 +142,6 @@ namespace UnityEngine.InputSystem
             (leftShoulder, rightShoulder, leftTrigger, rightTrigger) = (Button(), Button(), Button(), Button());
             (leftStickButton, rightStickButton, startButton, selectButton) = (Button(), Button(), Button(), Button());
             dpad = new(Button(), Button(), Button(), Button());
-            foreach (var stick in new[] { leftStick, rightStick })
-                foreach (var direction in new[] { stick.up, stick.down, stick.left, stick.right })
-                    Add(direction);
         }
 
         public static Gamepad? current { get; set; }
@@ -190,8 +158,8 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightStickButton { get; }
         public ButtonControl startButton { get; }
         public ButtonControl selectButton { get; }
-        public StickControl leftStick { get; } = new();
-        public StickControl rightStick { get; } = new();
+        public Vector2Control leftStick { get; } = new();
+        public Vector2Control rightStick { get; } = new();
         public DpadControl dpad { get; }
     }
 }

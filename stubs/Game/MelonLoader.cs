@@ -1,9 +1,7 @@
 // Stand-in for MelonLoader (the mod loader: MelonMod, its logger and Harmony instance, MelonInfo, MelonPreferences,
 // MelonEnvironment) and for the UnpatchSelf that MelonLoader's Harmony fork adds: not MelonLoader; written from the mod's
 // calls. Preferences are kept as TOML in UserData/MelonPreferences.cfg, one [Category] table each, through Tomlet.
-using System.Globalization;
 using System.Reflection;
-using System.Text;
 using HarmonyLib;
 using MelonLoader.Utils;
 using Tomlet;
@@ -24,12 +22,11 @@ namespace MelonLoader
     {
         protected MelonMod()
         {
-            Info = GetType().Assembly.GetCustomAttribute<MelonInfoAttribute>();
-            LoggerInstance = new(Info?.Name ?? GetType().Name);
-            HarmonyInstance = new(Info?.Name ?? GetType().Assembly.GetName().Name);
+            string name = GetType().Assembly.GetCustomAttribute<MelonInfoAttribute>()?.Name ?? GetType().Name;
+            LoggerInstance = new(name);
+            HarmonyInstance = new(name);
         }
 
-        public MelonInfoAttribute? Info { get; }
         public MelonLogger.Instance LoggerInstance { get; }
         public Harmony HarmonyInstance { get; }
 
@@ -47,9 +44,8 @@ namespace MelonLoader
         /// <summary>Prints `[Name] text` and `[Name] [ERROR] text` to standard output.</summary>
         public sealed class Instance(string name)
         {
-            public string Name { get; } = name;
-            public void Msg(string text) => Console.WriteLine($"[{Name}] {text}");
-            public void Error(string text) => Console.WriteLine($"[{Name}] [ERROR] {text}");
+            public void Msg(string text) => Console.WriteLine($"[{name}] {text}");
+            public void Error(string text) => Console.WriteLine($"[{name}] [ERROR] {text}");
             public void Error(Exception error) => Error(error.ToString());
         }
     }
@@ -58,13 +54,12 @@ namespace MelonLoader
     {
         static readonly List<MelonPreferences_Category> categories = [];
 
-        public static IReadOnlyList<MelonPreferences_Category> Categories => categories;
         public static string FilePath => Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg");
 
         public static MelonPreferences_Category CreateCategory(string identifier)
         {
-            MelonPreferences_Category? category = categories.Find(c => c.Identifier == identifier);
-            if (category == null) categories.Add(category = new(identifier));
+            MelonPreferences_Category category = new(identifier);
+            categories.Add(category);
             return category;
         }
 
@@ -78,66 +73,7 @@ namespace MelonLoader
             }
         }
 
-        public static void Save()
-        {
-            TomlDocument document = Read();
-            foreach (MelonPreferences_Category category in categories) category.Store(document);
-            Write(document);
-        }
-
-        internal static TomlDocument Read()
-        {
-            if (!File.Exists(FilePath)) return TomlDocument.CreateEmpty();
-            try
-            {
-                return TomlParser.ParseFile(FilePath);
-            }
-            catch (Exception error)
-            {
-                Console.WriteLine($"[MelonLoader] [ERROR] {FilePath} is not valid TOML, defaults used: {error.Message}");
-                return TomlDocument.CreateEmpty();
-            }
-        }
-
-        /// <summary>Written by hand: Tomlet 6.2.0 writes a string holding both quote kinds as invalid TOML.</summary>
-        internal static void Write(TomlDocument document)
-        {
-            StringBuilder text = new();
-            foreach ((string key, TomlValue value) in document.Entries.Where(e => e.Value is not TomlTable))
-            {
-                text.Append(Key(key)).Append(" = ").Append(Value(value)).Append('\n');
-            }
-            foreach ((string key, TomlValue value) in document.Entries.Where(e => e.Value is TomlTable))
-            {
-                text.Append('\n').Append('[').Append(Key(key)).Append("]\n");
-                foreach ((string name, TomlValue item) in ((TomlTable)value).Entries) text.Append(Key(name)).Append(" = ").Append(Value(item)).Append('\n');
-            }
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FilePath))!);
-            File.WriteAllText(FilePath, text.ToString());
-        }
-
-        static string Value(TomlValue value) => value is TomlString text ? Quote(text.Value) : value.SerializedValue;
-
-        static string Key(string key) => key.Length > 0 && key.All(c => c is >= 'a' and <= 'z' or >= 'A' and <= 'Z' or >= '0' and <= '9' or '_' or '-') ? key : Quote(key);
-
-        static string Quote(string text)
-        {
-            StringBuilder quoted = new("\"");
-            foreach (char c in text)
-            {
-                quoted.Append(c switch
-                {
-                    '"' => "\\\"",
-                    '\\' => "\\\\",
-                    '\n' => "\\n",
-                    '\r' => "\\r",
-                    '\t' => "\\t",
-                    < ' ' or '\x7f' => $"\\u{(int)c:X4}",
-                    _ => c.ToString()
-                });
-            }
-            return quoted.Append('"').ToString();
-        }
+        internal static TomlDocument Read() => File.Exists(FilePath) ? TomlParser.ParseFile(FilePath) : TomlDocument.CreateEmpty();
     }
 
     public sealed class MelonPreferences_Category
@@ -152,7 +88,6 @@ namespace MelonLoader
         /// <summary>The entry takes the file's value when the file has one that converts to T, else the default.</summary>
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value)
         {
-            if (entries.Find(e => e.Identifier == identifier) is MelonPreferences_Entry existing) return (MelonPreferences_Entry<T>)existing;
             MelonPreferences_Entry<T> entry = new(this, identifier, default_value);
             entry.Load(MelonPreferences.Read());
             entries.Add(entry);
@@ -160,18 +95,13 @@ namespace MelonLoader
         }
 
         /// <summary>Writes this category's entries, keeping every other table and key already in the file.</summary>
-        public void SaveToFile(bool printmsg = true)
+        public void SaveToFile(bool printmsg)
         {
             TomlDocument document = MelonPreferences.Read();
-            Store(document);
-            MelonPreferences.Write(document);
-        }
-
-        internal void Store(TomlDocument document)
-        {
             TomlTable table = document.ContainsKey(Identifier) && document.GetValue(Identifier) is TomlTable found ? found : new();
             foreach (MelonPreferences_Entry entry in entries) table.PutValue(entry.Identifier, entry.ToToml());
             document.PutValue(Identifier, table);
+            File.WriteAllText(MelonPreferences.FilePath, document.SerializedValue);
         }
     }
 
@@ -196,18 +126,17 @@ namespace MelonLoader
     {
         internal MelonPreferences_Entry(MelonPreferences_Category category, string identifier, T value) : base(category, identifier)
         {
-            DefaultValue = Value = value;
+            Value = value;
         }
 
         public T Value { get; set; }
-        public T DefaultValue { get; }
 
         internal override TomlValue ToToml() => Value switch
         {
             bool flag => flag ? TomlBoolean.True : TomlBoolean.False,
             int number => new TomlLong(number),
-            // Through the shortest text so that 2.7f is written as 2.7; NaN and infinities become nan and inf.
-            float number => new TomlDouble(float.IsFinite(number) ? double.Parse(number.ToString("R", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture) : number),
+            // NaN and infinities become nan and inf.
+            float number => new TomlDouble(number),
             Enum name => new TomlString(name.ToString()),
             _ => new TomlString(Value?.ToString() ?? "")
         };
@@ -218,12 +147,10 @@ namespace MelonLoader
             object? read = (table.GetValue(Identifier), typeof(T)) switch
             {
                 (TomlBoolean flag, Type t) when t == typeof(bool) => flag.Value,
-                (TomlLong number, Type t) when t == typeof(int) && number.Value is >= int.MinValue and <= int.MaxValue => (int)number.Value,
+                (TomlLong number, Type t) when t == typeof(int) => (int)number.Value,
                 (TomlDouble number, Type t) when t == typeof(float) => (float)number.Value,
-                (TomlLong number, Type t) when t == typeof(float) => (float)number.Value,
                 (TomlString text, Type t) when t == typeof(string) => text.Value,
-                (TomlString text, Type t) when t.IsEnum && Enum.TryParse(t, text.Value, true, out object? name) => name,
-                (TomlLong number, Type t) when t.IsEnum => Enum.ToObject(t, number.Value),
+                (TomlString text, Type t) when t.IsEnum && Enum.TryParse(t, text.Value, out object? name) => name,
                 _ => null
             };
             if (read is T value) Value = value;
@@ -235,8 +162,8 @@ namespace MelonLoader.Utils
 {
     public static class MelonEnvironment
     {
-        public static string GameRootDirectory { get; set; } = Environment.CurrentDirectory;
-        public static string UserDataDirectory { get; set; } = Path.Combine(Environment.CurrentDirectory, "UserData");
+        public static string GameRootDirectory { get; set; } = "";
+        public static string UserDataDirectory { get; set; } = "";
     }
 }
 

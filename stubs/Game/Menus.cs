@@ -46,7 +46,6 @@ public sealed class MenuItem
     public string[] Options { get; private set; } = [];
     public float Min { get; private set; }
     public float Max { get; private set; }
-    public int MaxLength { get; private set; }
     public Func<bool>? Enabled { get; set; }
     public bool IsEnabled => Enabled?.Invoke() ?? true;
     public string Value => read();
@@ -58,10 +57,10 @@ public sealed class MenuItem
     public static MenuItem Toggle(string id, string label, Func<bool> get, Action<bool> set) => new(id, MenuItemKind.Toggle, label)
     {
         read = () => get() ? "on" : "off",
-        write = value => value.ToLowerInvariant() switch
+        write = value => value switch
         {
-            "on" or "true" => Run(() => set(true)),
-            "off" or "false" => Run(() => set(false)),
+            "on" => Run(() => set(true)),
+            "off" => Run(() => set(false)),
             _ => "Expected on or off."
         }
     };
@@ -69,18 +68,14 @@ public sealed class MenuItem
     public static MenuItem Choice(string id, string label, string[] options, Func<int> get, Action<int> set) => new(id, MenuItemKind.Choice, label)
     {
         Options = options,
-        read = () => get() is int index && index >= 0 && index < options.Length ? options[index] : index.ToString(CultureInfo.InvariantCulture),
-        write = value =>
-        {
-            int index = Array.FindIndex(options, option => option.Equals(value, StringComparison.OrdinalIgnoreCase));
-            if (index < 0 && (!int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out index) || index < 0 || index >= options.Length)) return "Expected one of: " + string.Join(", ", options) + ".";
-            return Run(() => set(index));
-        }
+        read = () => options[get()],
+        write = value => Array.FindIndex(options, option => option.Equals(value, StringComparison.OrdinalIgnoreCase)) is int index and >= 0
+            ? Run(() => set(index))
+            : "Expected one of: " + string.Join(", ", options) + "."
     };
 
     public static MenuItem Text(string id, string label, Func<string> get, Action<string> set, int maxLength) => new(id, MenuItemKind.Text, label)
     {
-        MaxLength = maxLength,
         read = get,
         write = value => value.Length > maxLength ? $"At most {maxLength} characters." : Run(() => set(value))
     };
@@ -118,13 +113,7 @@ public sealed class MenuItem
 /// <summary>Disposing takes the registration back out of its hub.</summary>
 public sealed class Registration(Action remove) : IDisposable
 {
-    Action? remove = remove;
-
-    public void Dispose()
-    {
-        remove?.Invoke();
-        remove = null;
-    }
+    public void Dispose() => remove();
 }
 
 public static class MenuHub
@@ -138,13 +127,8 @@ public static class MenuHub
 
     public static IDisposable Register(MenuDefinition menu)
     {
-        if (pages.Any(page => page.Id == menu.Id)) throw new InvalidOperationException($"Menu {menu.Id} is already registered.");
         pages.Add(menu);
-        return new Registration(() =>
-        {
-            pages.Remove(menu);
-            if (OpenPage == menu.Id) OpenPage = null;
-        });
+        return new Registration(() => pages.Remove(menu));
     }
 
     /// <summary>Opens a registered page; false (and nothing opens) for an unknown id.</summary>
@@ -193,7 +177,6 @@ public static class BindingHub
 
     public static IDisposable Register(ModBinding binding)
     {
-        if (bindings.Any(b => b.Id == binding.Id)) throw new InvalidOperationException($"Binding {binding.Id} is already registered.");
         bindings.Add(binding);
         return new Registration(() => bindings.Remove(binding));
     }
@@ -215,7 +198,6 @@ public static class ModHub
 
     public static IDisposable Register(ModDefinition mod)
     {
-        if (mods.Any(m => m.Id == mod.Id)) throw new InvalidOperationException($"Mod {mod.Id} is already registered.");
         mods.Add(mod);
         return new Registration(() => mods.Remove(mod));
     }

@@ -11,35 +11,30 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { Unreliable, ReliableSequenced, ReliableFragmentedSequenced }
 
     public class NetworkManager : MonoBehaviour
     {
         public const ulong ServerClientId = 0;
-        const long Timeout = 10000, Beat = 1000;
 
         enum Kind : byte { Connect = 1, Accept, Clients, Message, Disconnect }
 
         Socket? socket;
         EndPoint? server;
-        readonly Dictionary<ulong, (EndPoint End, long Seen)> peers = [];
-        readonly Queue<(string Name, byte[] Payload)> loopback = [];
+        readonly Dictionary<ulong, EndPoint> peers = [];
         List<ulong> connected = [];
         ulong nextId = 1;
-        long hostSeen, lastBeat;
 
         public static NetworkManager? Singleton { get; private set; }
 
         /// <summary>The host binds this address; a client sends to it. A setting of the host program.</summary>
         public string Address { get; set; } = "127.0.0.1";
         public bool IsHost { get; private set; }
-        public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
         /// <summary>On a client, true only once the host has answered with its id.</summary>
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
@@ -52,16 +47,10 @@ namespace Unity.Netcode
 
         protected internal override void Awake() => Singleton = this;
 
-        protected internal override void OnDestroy()
-        {
-            Shutdown();
-            if (ReferenceEquals(Singleton, this)) Singleton = null;
-        }
-
         public bool StartHost(int port)
         {
-            if (socket != null || !Open(new IPEndPoint(Resolve(), port))) return false;
-            IsHost = IsServer = IsClient = IsListening = true;
+            if (!Open(new IPEndPoint(IPAddress.Parse(Address), port))) return false;
+            IsHost = IsListening = true;
             connected = [ServerClientId];
             CustomMessagingManager = new(this);
             return true;
@@ -70,11 +59,9 @@ namespace Unity.Netcode
         /// <summary>Connects to Address:port; IsListening and LocalClientId follow when the host answers (see Poll).</summary>
         public bool StartClient(int port)
         {
-            IPAddress host = Resolve();
-            if (socket != null || !Open(new IPEndPoint(host.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0))) return false;
+            IPAddress host = IPAddress.Parse(Address);
+            if (!Open(new IPEndPoint(host.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0))) return false;
             server = new IPEndPoint(host, port);
-            IsClient = true;
-            hostSeen = lastBeat = Environment.TickCount64;
             Send(server, Kind.Connect);
             return true;
         }
@@ -82,19 +69,17 @@ namespace Unity.Netcode
         /// <summary>Tells the other side (the host, or every client) and closes the session.</summary>
         public void Shutdown()
         {
-            if (socket == null) return;
             if (server != null) Send(server, Kind.Disconnect);
-            foreach ((EndPoint end, _) in peers.Values) Send(end, Kind.Disconnect);
+            foreach (EndPoint end in peers.Values) Send(end, Kind.Disconnect);
             Close();
         }
 
-        /// <summary>Reads every waiting datagram and hands named messages to their handlers, on this thread; sends the
-        /// once-a-second keep-alive (a client also retries its connect) and drops a side silent for 10 s.</summary>
+        /// <summary>Reads every waiting datagram and hands named messages to their handlers, on this thread; a client
+        /// repeats its connect until the host answers, since the host may not be up yet.</summary>
         public void Poll()
         {
-            long now = Environment.TickCount64;
             byte[] buffer = new byte[65536];
-            for (int count = 0; socket != null && count < 4096; count++)
+            while (socket != null)
             {
                 EndPoint from = new IPEndPoint(socket.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
                 int size;
@@ -102,74 +87,39 @@ namespace Unity.Netcode
                 {
                     size = socket.ReceiveFrom(buffer, ref from);
                 }
-                catch (SocketException error) when (error.SocketErrorCode != SocketError.WouldBlock)
-                {
-                    continue;
-                }
                 catch (SocketException)
                 {
                     break;
                 }
-                try
-                {
-                    Receive(new BinaryReader(new MemoryStream(buffer, 0, size)), from, now);
-                }
-                catch (Exception error) when (error is EndOfStreamException or IOException or ArgumentException)
-                {
-                    // A malformed datagram is dropped.
-                }
+                Receive(new BinaryReader(new MemoryStream(buffer, 0, size)), from);
             }
-            while (loopback.Count > 0 && CustomMessagingManager != null)
-            {
-                (string name, byte[] payload) = loopback.Dequeue();
-                CustomMessagingManager.Deliver(name, LocalClientId, payload);
-            }
-            if (socket == null || now - lastBeat < Beat) return;
-            lastBeat = now;
-            if (IsHost)
-            {
-                foreach (ulong stale in peers.Where(p => now - p.Value.Seen > Timeout).Select(p => p.Key).ToArray()) peers.Remove(stale);
-                Announce();
-            }
-            else if (now - hostSeen > Timeout)
-            {
-                Close();
-            }
-            else
-            {
-                Send(server!, Kind.Connect);
-            }
+            if (server != null && !IsListening) Send(server, Kind.Connect);
         }
 
-        void Receive(BinaryReader reader, EndPoint from, long now)
+        void Receive(BinaryReader reader, EndPoint from)
         {
             Kind kind = (Kind)reader.ReadByte();
             if (IsHost)
             {
-                ulong id = peers.FirstOrDefault(p => p.Value.End.Equals(from)).Key;
+                ulong id = peers.FirstOrDefault(p => p.Value.Equals(from)).Key;
                 if (kind == Kind.Connect)
                 {
                     bool joined = id == 0;
-                    if (joined) id = nextId++;
-                    peers[id] = (from, now);
+                    if (joined) peers[id = nextId++] = from;
                     Send(from, Kind.Accept, writer => writer.Write(id));
                     if (joined) Announce();
                 }
-                else if (id != 0 && kind == Kind.Disconnect)
+                else if (kind == Kind.Disconnect)
                 {
                     peers.Remove(id);
                     Announce();
                 }
-                else if (id != 0 && kind == Kind.Message)
+                else if (kind == Kind.Message)
                 {
-                    peers[id] = (from, now);
-                    (string name, _, ulong target, byte[] payload) = ReadMessage(reader);
-                    if (target == LocalClientId) CustomMessagingManager?.Deliver(name, id, payload);
+                    CustomMessagingManager.Deliver(reader.ReadString(), id, reader.ReadBytes(reader.ReadInt32()));
                 }
                 return;
             }
-            if (!from.Equals(server)) return;
-            hostSeen = now;
             switch (kind)
             {
                 case Kind.Accept when !IsListening:
@@ -181,8 +131,7 @@ namespace Unity.Netcode
                     connected = [.. Enumerable.Range(0, reader.ReadInt32()).Select(_ => reader.ReadUInt64())];
                     break;
                 case Kind.Message when IsListening:
-                    (string name, ulong sender, ulong target, byte[] payload) = ReadMessage(reader);
-                    if (target == LocalClientId) CustomMessagingManager?.Deliver(name, sender, payload);
+                    CustomMessagingManager.Deliver(reader.ReadString(), ServerClientId, reader.ReadBytes(reader.ReadInt32()));
                     break;
                 case Kind.Disconnect:
                     Close();
@@ -190,26 +139,15 @@ namespace Unity.Netcode
             }
         }
 
-        static (string Name, ulong Sender, ulong Target, byte[] Payload) ReadMessage(BinaryReader reader) =>
-            (reader.ReadString(), reader.ReadUInt64(), reader.ReadUInt64(), reader.ReadBytes(reader.ReadInt32()));
-
-        /// <summary>Host to a client, client to the host, or to itself (delivered at the next Poll); anything else is dropped.</summary>
+        /// <summary>Host to a connected client, or client to the host; anything else is dropped.</summary>
         internal void SendMessage(string name, ulong target, byte[] payload)
         {
-            if (!IsListening) return;
-            if (target == LocalClientId)
-            {
-                loopback.Enqueue((name, payload));
-                return;
-            }
-            EndPoint? to = IsHost ? peers.TryGetValue(target, out var peer) ? peer.End : null : target == ServerClientId ? server : null;
+            EndPoint? to = IsHost ? peers.GetValueOrDefault(target) : server;
             if (to != null)
             {
                 Send(to, Kind.Message, writer =>
                 {
                     writer.Write(name);
-                    writer.Write(LocalClientId);
-                    writer.Write(target);
                     writer.Write(payload.Length);
                     writer.Write(payload);
                 });
@@ -219,7 +157,7 @@ namespace Unity.Netcode
         void Announce()
         {
             connected = [ServerClientId, .. peers.Keys.OrderBy(id => id)];
-            foreach ((EndPoint end, _) in peers.Values)
+            foreach (EndPoint end in peers.Values)
             {
                 Send(end, Kind.Clients, writer =>
                 {
@@ -247,13 +185,9 @@ namespace Unity.Netcode
             }
         }
 
-        IPAddress Resolve() => IPAddress.TryParse(Address, out IPAddress? address)
-            ? address
-            : Dns.GetHostAddresses(Address).OrderBy(a => a.AddressFamily != AddressFamily.InterNetwork).First();
-
         bool Open(IPEndPoint local)
         {
-            Socket candidate = new(local.AddressFamily, SocketType.Dgram, ProtocolType.Udp) { Blocking = false, ReceiveBufferSize = 1 << 20 };
+            Socket candidate = new(local.AddressFamily, SocketType.Dgram, ProtocolType.Udp) { Blocking = false };
             try
             {
                 candidate.Bind(local);
@@ -273,10 +207,8 @@ namespace Unity.Netcode
             socket = null;
             server = null;
             peers.Clear();
-            loopback.Clear();
             connected = [];
-            nextId = 1;
-            IsHost = IsServer = IsClient = IsListening = false;
+            IsHost = IsListening = false;
             LocalClientId = 0;
             CustomMessagingManager = null;
         }
@@ -301,80 +233,51 @@ namespace Unity.Netcode
 
         public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
 
-        /// <summary>Sends the writer's bytes now; a manager left over from an ended session sends nothing.</summary>
-        public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-        {
-            if (ReferenceEquals(manager.CustomMessagingManager, this)) manager.SendMessage(messageName, clientId, messageStream.ToArray());
-        }
+        /// <summary>Sends the writer's bytes now; after the session has ended nothing goes out.</summary>
+        public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
+            manager.SendMessage(messageName, clientId, messageStream.ToArray());
 
-        /// <summary>A handler's exception is logged, as the engine logs it, and the next message is still delivered.</summary>
         internal void Deliver(string name, ulong sender, byte[] payload)
         {
-            if (!handlers.TryGetValue(name, out HandleNamedMessageDelegate? handler)) return;
-            try
-            {
-                handler.Invoke(sender, new FastBufferReader(payload, Allocator.Temp));
-            }
-            catch (Exception error)
-            {
-                Console.WriteLine($"[Netcode] [ERROR] The handler of {name} threw: {error}");
-            }
+            if (handlers.TryGetValue(name, out HandleNamedMessageDelegate? handler)) handler.Invoke(sender, new FastBufferReader(payload, Allocator.Temp));
         }
     }
 
-    /// <summary>The bytes live in a shared store, so copies of the struct write to one buffer, as in Netcode.</summary>
+    /// <summary>The bytes live in a shared buffer, so copies of the struct write to one buffer, as in Netcode.</summary>
     public struct FastBufferWriter : IDisposable
-    {
-        readonly Store store;
-
-        sealed class Store(int size, int maxSize)
-        {
-            public byte[] Bytes = new byte[size];
-            public int Position, Length, MaxSize = Math.Max(size, maxSize);
-            public bool Disposed;
-        }
-
-        public FastBufferWriter(int size, Allocator allocator, int maxSize = -1) => store = new(size, maxSize);
-
-        public int Length => store.Length;
-
-        /// <summary>Copies size bytes from value + offset; writing past the capacity (or maxSize) throws.</summary>
-        public unsafe void WriteBytesSafe(byte* value, int size, int offset = 0)
-        {
-            if (store.Disposed) throw new ObjectDisposedException(nameof(FastBufferWriter));
-            int end = store.Position + size;
-            if (size < 0 || end > store.MaxSize) throw new OverflowException("Writing past the end of the buffer");
-            if (end > store.Bytes.Length) Array.Resize(ref store.Bytes, Math.Min(store.MaxSize, Math.Max(end, store.Bytes.Length * 2)));
-            new ReadOnlySpan<byte>(value + offset, size).CopyTo(store.Bytes.AsSpan(store.Position));
-            store.Position = end;
-            store.Length = Math.Max(store.Length, end);
-        }
-
-        public byte[] ToArray() => store.Bytes[..store.Length];
-
-        public void Dispose() => store.Disposed = true;
-    }
-
-    public struct FastBufferReader : IDisposable
     {
         readonly byte[] bytes;
         readonly int[] position = [0];
 
-        public FastBufferReader(byte[] buffer, Allocator allocator, int length = -1, int offset = 0) =>
-            bytes = buffer[offset..(length < 0 ? buffer.Length : offset + length)];
+        public FastBufferWriter(int size, Allocator allocator) => bytes = new byte[size];
 
-        public int Length => bytes.Length;
-        public int Position => position[0];
-
-        /// <summary>Reads size bytes into value at offset; reading past the end throws.</summary>
-        public void ReadBytesSafe(ref byte[] value, int size, int offset = 0)
+        /// <summary>Copies size bytes from value; writing past the capacity throws.</summary>
+        public unsafe void WriteBytesSafe(byte* value, int size)
         {
-            if (size < 0 || position[0] + size > bytes.Length) throw new OverflowException("Reading past the end of the buffer");
-            Buffer.BlockCopy(bytes, position[0], value, offset, size);
+            new ReadOnlySpan<byte>(value, size).CopyTo(bytes.AsSpan(position[0]));
             position[0] += size;
         }
 
+        public byte[] ToArray() => bytes[..position[0]];
+
         public void Dispose() { }
+    }
+
+    public struct FastBufferReader
+    {
+        readonly byte[] bytes;
+
+        public FastBufferReader(byte[] buffer, Allocator allocator) => bytes = buffer;
+
+        public int Length => bytes.Length;
+        public int Position { get; private set; }
+
+        /// <summary>Reads size bytes into value; reading past the end throws.</summary>
+        public void ReadBytesSafe(ref byte[] value, int size)
+        {
+            Buffer.BlockCopy(bytes, Position, value, 0, size);
+            Position += size;
+        }
     }
 
     public class NetworkObject : MonoBehaviour
@@ -385,8 +288,6 @@ namespace Unity.Netcode
 
         /// <summary>Host-facing: every process spawns the same objects with the same ids itself.</summary>
         public void Spawn(ulong objectId, ulong owner) => (NetworkObjectId, OwnerClientId, IsSpawned) = (objectId, owner, true);
-
-        public void Despawn() => IsSpawned = false;
 
         /// <summary>Local only: nothing is replicated.</summary>
         public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;

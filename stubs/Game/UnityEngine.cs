@@ -19,10 +19,8 @@ public class Object : Il2CppObjectBase
 
     public int GetInstanceID() => id;
 
-    public override string ToString() => name;
-
     public static T[] FindObjectsOfType<T>() where T : Object =>
-        GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g is T t ? [t] : g.Components.OfType<T>()).ToArray();
+        GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.Components.OfType<T>()).ToArray();
 
     public static T? FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
@@ -34,12 +32,8 @@ public class Object : Il2CppObjectBase
             g.DestroyTree();
         else if (target is Component c)
         {
-            // Unity refuses to destroy a Transform on its own.
-            if (c is Transform)
-                return;
             c.gameObject.Components.Remove(c);
             c.IsDestroyed = true;
-            c.OnDestroy();
         }
         else
             target.IsDestroyed = true;
@@ -68,8 +62,6 @@ public class GameObject : Object
 
     public readonly List<Component> Components = [];
 
-    public GameObject() : this("New Game Object") { }
-
     public GameObject(string name)
     {
         this.name = name;
@@ -78,8 +70,6 @@ public class GameObject : Object
     }
 
     public Transform transform => (Transform)Components[0];
-
-    public GameObject gameObject => this;
 
     public int layer { get; set; }
 
@@ -96,29 +86,17 @@ public class GameObject : Object
         return component;
     }
 
-    /// <summary>A primitive with Unity's sizes: a unit cube, sphere and capsule (height 2), a cylinder of height 2 (with a
-    /// capsule collider, as in Unity) and a 10 x 10 plane.</summary>
+    /// <summary>A primitive with Unity's collider sizes: a unit cube, a cylinder of height 2 (with a capsule collider, as
+    /// in Unity). Its mesh holds no geometry: nothing reads it back.</summary>
     public static GameObject CreatePrimitive(PrimitiveType type)
     {
         GameObject g = new(type.ToString());
-        var mesh = Mesh.Primitive(type);
-        g.AddComponent<MeshFilter>().sharedMesh = mesh;
-        g.AddComponent<MeshRenderer>().sharedMaterial = Material.Default;
-        switch (type)
-        {
-            case PrimitiveType.Cube:
-                g.AddComponent<BoxCollider>();
-                break;
-            case PrimitiveType.Sphere:
-                g.AddComponent<SphereCollider>();
-                break;
-            case PrimitiveType.Capsule or PrimitiveType.Cylinder:
-                g.AddComponent<CapsuleCollider>();
-                break;
-            default:
-                g.AddComponent<MeshCollider>().sharedMesh = mesh;
-                break;
-        }
+        g.AddComponent<MeshFilter>().sharedMesh = new() { name = type.ToString() };
+        g.AddComponent<MeshRenderer>();
+        if (type == PrimitiveType.Cube)
+            g.AddComponent<BoxCollider>();
+        else
+            g.AddComponent<CapsuleCollider>();
         return g;
     }
 
@@ -131,7 +109,7 @@ public class GameObject : Object
 
     public T GetComponent<T>() where T : class => Components.OfType<T>().FirstOrDefault()!;
 
-    public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class
+    public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class
     {
         List<T> found = [];
         Collect(this, found, includeInactive);
@@ -147,7 +125,7 @@ public class GameObject : Object
             Collect(child.gameObject, found, includeInactive);
     }
 
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) where T : class
+    public T[] GetComponentsInParent<T>(bool includeInactive) where T : class
     {
         List<T> found = [];
         for (var t = transform; t is not null; t = t.parent)
@@ -162,10 +140,7 @@ public class GameObject : Object
             child.gameObject.DestroyTree();
         transform.SetParent(null, false);
         foreach (var c in Components)
-        {
             c.IsDestroyed = true;
-            c.OnDestroy();
-        }
         IsDestroyed = true;
         live.Remove(this);
     }
@@ -184,14 +159,11 @@ public class Component : Object
     /// <summary>Called by AddComponent once gameObject is set, as Unity calls Awake.</summary>
     protected internal virtual void Awake() { }
 
-    /// <summary>Called when the component or its GameObject is destroyed.</summary>
-    protected internal virtual void OnDestroy() { }
-
     public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
 
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
 
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) where T : class => gameObject.GetComponentsInParent<T>(includeInactive);
+    public T[] GetComponentsInParent<T>(bool includeInactive) where T : class => gameObject.GetComponentsInParent<T>(includeInactive);
 }
 
 public class Behaviour : Component
@@ -216,28 +188,16 @@ public class Transform : Component
 
     public Vector3 localScale { get; set; } = Vector3.one;
 
-    public Transform? parent { get => parentTransform; set => SetParent(value, true); }
+    public Transform? parent => parentTransform;
 
     public Transform? Find(string name) => children.FirstOrDefault(c => c.name == name);
 
-    public void SetParent(Transform? newParent, bool worldPositionStays = true)
+    /// <summary>The local pose is kept: every caller passes worldPositionStays false.</summary>
+    public void SetParent(Transform? newParent, bool worldPositionStays)
     {
-        var (p, r) = (position, rotation);
-        var scale = lossyScale;
         parentTransform?.children.Remove(this);
         parentTransform = newParent;
         newParent?.children.Add(this);
-        if (!worldPositionStays)
-            return;
-        position = p;
-        rotation = r;
-        if (newParent is not null)
-        {
-            var ps = newParent.lossyScale;
-            localScale = new(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
-        }
-        else
-            localScale = scale;
     }
 
     static float Div(float a, float b) => b == 0 ? 0 : a / b;
@@ -254,15 +214,13 @@ public class Transform : Component
         set => localRotation = parentTransform is null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
     }
 
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+    public Vector3 eulerAngles => rotation.eulerAngles;
 
     public Vector3 lossyScale => parentTransform is null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
 
     public Vector3 forward => rotation * Vector3.forward;
 
     public Vector3 right => rotation * Vector3.right;
-
-    public Vector3 up => rotation * Vector3.up;
 
     public Vector3 TransformPoint(Vector3 point)
     {
@@ -281,16 +239,12 @@ public class Transform : Component
 [Flags]
 public enum RigidbodyConstraints
 {
-    None = 0,
     FreezePositionX = 2,
     FreezePositionY = 4,
     FreezePositionZ = 8,
     FreezeRotationX = 16,
     FreezeRotationY = 32,
     FreezeRotationZ = 64,
-    FreezePosition = 14,
-    FreezeRotation = 112,
-    FreezeAll = 126,
 }
 
 public class Rigidbody : Component
@@ -303,9 +257,8 @@ public class Rigidbody : Component
 
     public Vector3 angularVelocity { get; set; }
 
-    public Vector3 centerOfMass { get; set; }
-
-    public Vector3 worldCenterOfMass => position + rotation * centerOfMass;
+    /// <summary>The centre of mass is at the body's position here.</summary>
+    public Vector3 worldCenterOfMass => position;
 
     public float mass { get; set; } = 1;
 

@@ -29,23 +29,13 @@ public static class GUIUtility
 
 public enum FontStyle
 {
-    Normal,
     Bold,
-    Italic,
-    BoldAndItalic,
 }
 
 public enum TextAnchor
 {
-    UpperLeft,
-    UpperCenter,
-    UpperRight,
     MiddleLeft,
-    MiddleCenter,
     MiddleRight,
-    LowerLeft,
-    LowerCenter,
-    LowerRight,
 }
 
 public class Font : Object
@@ -55,7 +45,7 @@ public class Font : Object
 
 public class GUIStyleState
 {
-    public Color textColor { get; set; } = Color.black;
+    public Color textColor { get; set; }
 }
 
 public class GUIStyle
@@ -64,7 +54,7 @@ public class GUIStyle
     public int fontSize { get; set; }
     public FontStyle fontStyle { get; set; }
     public TextAnchor alignment { get; set; }
-    public bool richText { get; set; } = true;
+    public bool richText { get; set; }
     public GUIStyleState normal { get; set; } = new();
 }
 

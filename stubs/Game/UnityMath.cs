@@ -8,8 +8,6 @@ public struct Vector2
     public float x, y;
 
     public Vector2(float x, float y) => (this.x, this.y) = (x, y);
-
-    public override string ToString() => $"({x:F2}, {y:F2})";
 }
 
 public struct Vector3
@@ -43,8 +41,6 @@ public struct Vector3
 
     public readonly Vector3 normalized => magnitude is var m && m > 1e-5f ? this / m : zero;
 
-    public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
-
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
 
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
@@ -66,11 +62,6 @@ public struct Vector3
     public static Vector3 operator *(float d, Vector3 a) => a * d;
 
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-
-    // Unity compares vectors approximately (within 1e-5 in distance).
-    public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-
-    public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 
     public override readonly bool Equals(object? o) => o is Vector3 v && x == v.x && y == v.y && z == v.z;
 
@@ -148,16 +139,14 @@ public struct Quaternion
 
     static float Wrap(float radians) => (radians * Mathf.Rad2Deg % 360 + 360) % 360;
 
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
     {
         var f = forward.normalized;
-        if (f.sqrMagnitude == 0)
-            return identity;
         var r = Vector3.Cross(upwards, f).normalized;
+        // Looking along the up axis (every caller's upwards is Vector3.up or square to forward): Unity turns from
+        // forward, which keeps right.
         if (r.sqrMagnitude == 0)
-            return FromToRotation(Vector3.forward, f);
+            r = Vector3.right;
         var u = Vector3.Cross(f, r);
         return FromBasis(r, u, f);
     }
@@ -190,28 +179,11 @@ public struct Quaternion
         return q.Normalized();
     }
 
-    public static Quaternion FromToRotation(Vector3 from, Vector3 to)
-    {
-        var (a, b) = (from.normalized, to.normalized);
-        var d = Vector3.Dot(a, b);
-        if (d < -0.999999f)
-        {
-            var axis = Vector3.Cross(Vector3.right, a);
-            if (axis.sqrMagnitude < 1e-6f)
-                axis = Vector3.Cross(Vector3.up, a);
-            return AngleAxis(180, axis);
-        }
-        var c = Vector3.Cross(a, b);
-        return new Quaternion(c.x, c.y, c.z, 1 + d).Normalized();
-    }
-
     readonly Quaternion Normalized()
     {
         var n = MathF.Sqrt(Dot(this, this));
         return n > 0 ? new(x / n, y / n, z / n, w / n) : identity;
     }
-
-    public override readonly string ToString() => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
 }
 
 public static class Mathf
@@ -244,9 +216,6 @@ public struct Color
     public Color(float r, float g, float b, float a = 1) => (this.r, this.g, this.b, this.a) = (r, g, b, a);
 
     public static Color white => new(1, 1, 1);
-    public static Color black => new(0, 0, 0);
-
-    public override readonly string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
 }
 
 public struct Rect
@@ -262,13 +231,10 @@ public struct Bounds
 
     public Bounds(Vector3 center, Vector3 size) => (this.center, extents) = (center, size * 0.5f);
 
-    public Vector3 size { readonly get => extents * 2; set => extents = value * 0.5f; }
     public readonly Vector3 min => center - extents;
     public readonly Vector3 max => center + extents;
 
     public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
 
     public void SetMinMax(Vector3 min, Vector3 max) => (center, extents) = ((min + max) * 0.5f, (max - min) * 0.5f);
-
-    public override readonly string ToString() => $"Center: {center}, Extents: {extents}";
 }

@@ -85,16 +85,12 @@ public class MeshCollider : Collider
 {
     public Mesh? sharedMesh { get; set; }
 
-    public bool convex { get; set; }
-
     protected override Bounds LocalBounds => sharedMesh?.bounds ?? default;
 }
 
 public enum QueryTriggerInteraction
 {
-    UseGlobal,
     Ignore,
-    Collide,
 }
 
 public struct LayerMask
@@ -102,8 +98,6 @@ public struct LayerMask
     public int value { get; set; }
 
     public static implicit operator LayerMask(int value) => new() { value = value };
-
-    public static implicit operator int(LayerMask mask) => mask.value;
 }
 
 public struct RaycastHit
@@ -113,30 +107,25 @@ public struct RaycastHit
     public Vector3 normal { get; set; }
 
     public float distance { get; set; }
-
-    public Collider collider { get; set; }
-
-    public Transform transform => collider.transform;
 }
 
 public static class Physics
 {
     /// <summary>
-    /// The nearest enabled collider on an active GameObject, in the mask, hit by the ray within maxDistance, testing each
-    /// collider's world bounds. A box that holds the origin is not hit, as Unity does not hit a collider from inside.
+    /// The nearest enabled, non-trigger collider on an active GameObject, in the mask, hit by the ray within maxDistance,
+    /// testing each collider's world bounds. A box that holds the origin is not hit, as Unity does not hit a collider
+    /// from inside.
     /// </summary>
-    public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-        int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+    public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
+        QueryTriggerInteraction queryTriggerInteraction)
     {
         hitInfo = default;
         var dir = direction.normalized;
-        if (dir.sqrMagnitude == 0)
-            return false;
         var best = maxDistance;
         var found = false;
         foreach (var collider in Object.FindObjectsOfType<Collider>())
         {
-            if (!collider.enabled || (layerMask & (1 << collider.gameObject.layer)) == 0 || collider.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore)
+            if (!collider.enabled || (layerMask & (1 << collider.gameObject.layer)) == 0 || collider.isTrigger)
                 continue;
             var b = collider.bounds;
             float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
@@ -162,7 +151,7 @@ public static class Physics
             normal[axis] = dir[axis] > 0 ? -1 : 1;
             best = enter;
             found = true;
-            hitInfo = new() { point = origin + dir * enter, normal = normal, distance = enter, collider = collider };
+            hitInfo = new() { point = origin + dir * enter, normal = normal, distance = enter };
         }
         return found;
     }
