@@ -14,14 +14,11 @@ namespace BeetleballHost;
 internal sealed class Scene
 {
     const float Half = 40, Step = 0.02f;
-    const string LobbyMessage = "beetleballhost.lobby";
     readonly Options options;
     readonly List<GameObject> objects = [];
     readonly Dictionary<ulong, BeetleActor> players = [];
     readonly List<BeetleActor> bots = [];
-    readonly Dictionary<ulong, string> names = [];
-    CustomMessagingManager? lobbyChannel;
-    float fixedTime, nextLobby;
+    float fixedTime;
     ulong localId;
     bool unloaded;
 
@@ -133,52 +130,10 @@ internal sealed class Scene
             changed = true;
         }
         if (!changed) return;
-        foreach (ulong id in players.Keys) names.TryAdd(id, id == localId && options.Name != null ? options.Name : id == 0 ? "Host" : "Player " + id);
-        Profiles();
+        // The lobby's display names: this player's --name, the others' defaults.
+        foreach (ulong id in players.Keys) LobbyPlayerDataManager.Instance!.AddPlayer(id.ToString(), id == localId && options.Name != null ? options.Name : id == 0 ? "Host" : "Player " + id);
         MatchDataManager.Instance!.ActiveMatch!.players = players.OrderBy(p => p.Key).Select(p => new MatchData.Player { Id = p.Key.ToString(), Team = p.Value.Team })
             .Concat(bots.Select(b => new MatchData.Player { Id = "bot" + b.NetworkObjectId, BotName = b.name, Team = b.Team })).ToArray();
-    }
-
-    /// <summary>
-    /// The game's lobby shares the players' display names: each process sends the names it knows once a second (a
-    /// client to the host, the host to every client) over a named message of its own, beside the mod's.
-    /// </summary>
-    unsafe void Lobby()
-    {
-        CustomMessagingManager messaging = Network.CustomMessagingManager;
-        if (messaging != lobbyChannel)
-        {
-            lobbyChannel = messaging;
-            messaging.RegisterNamedMessageHandler(LobbyMessage, (Action<ulong, FastBufferReader>)Heard);
-            nextLobby = 0;
-        }
-        if (Time.unscaledTime < nextLobby) return;
-        nextLobby = Time.unscaledTime + 1;
-        if (options.Name != null) names[localId] = options.Name;
-        Profiles();
-        byte[] table = System.Text.Encoding.UTF8.GetBytes(string.Join('\n', names.Select(n => $"{n.Key}\t{n.Value.ReplaceLineEndings(" ")}")));
-        foreach (ulong to in Network.IsHost ? Network.ConnectedClientsIds.Where(id => id != localId) : [NetworkManager.ServerClientId])
-        {
-            using FastBufferWriter writer = new(table.Length, Unity.Collections.Allocator.Temp);
-            fixed (byte* bytes = table) writer.WriteBytesSafe(bytes, table.Length);
-            messaging.SendNamedMessage(LobbyMessage, to, writer);
-        }
-    }
-
-    void Heard(ulong sender, FastBufferReader reader)
-    {
-        byte[] table = new byte[reader.Length];
-        reader.ReadBytesSafe(ref table, table.Length);
-        foreach (string[] row in System.Text.Encoding.UTF8.GetString(table).Split('\n').Select(line => line.Split('\t', 2)))
-        {
-            if (row.Length == 2 && ulong.TryParse(row[0], out ulong id) && id != localId && (Network.IsHost ? id == sender : sender == NetworkManager.ServerClientId)) names[id] = row[1];
-        }
-        Profiles();
-    }
-
-    void Profiles()
-    {
-        foreach ((ulong id, string name) in names) LobbyPlayerDataManager.Instance?.AddPlayer(id.ToString(), name);
     }
 
     BeetleActor Beetle(ulong owner, ulong objectId, TeamType team, Vector3 at)
@@ -219,11 +174,7 @@ internal sealed class Scene
         if (Network.IsListening && !unloaded)
         {
             localId = Network.LocalClientId;
-            Program.Safe("Scene", () =>
-            {
-                Roster(Network.ConnectedClientsIds);
-                Lobby();
-            });
+            Program.Safe("Scene", () => Roster(Network.ConnectedClientsIds));
         }
         Program.Safe("OnUpdate", Program.Mod.OnUpdate);
         foreach (PauseMenu menu in Object.FindObjectsOfType<PauseMenu>()) Program.Safe("PauseMenu.Update", menu.Update);
