@@ -91,7 +91,7 @@ public class JobTests
         host.Do("key B down");
         host.Wait(0.5);
         host.Do("key B up");
-        host.Wait(1.5);
+        host.Wait(2.5);
         var before = host.State();
         host.Do("set model Dominus");
         host.Wait(0.3);
@@ -249,13 +249,15 @@ public class JobTests
         driver.Wait(2);
         driver.Do("key W down");
         driver.Wait(1.5);
+        driver.Do("key W up");
+        driver.Wait(2);
         var seen = driver.State();
         Assert.Equal(2, Cars(seen));
         Assert.Contains("pad pos=", seen);
         var played = host.State();
         Assert.Equal(2, Cars(played));
         Assert.True(Vector(played, "beetle owner=1").z > 4, played);
-        Near(Vector(seen, "beetle owner=1"), Vector(played, "beetle owner=1"), 3);
+        Near(Vector(seen, "beetle owner=1"), Vector(played, "beetle owner=1"), 0.5f);
 
         host.Signal("STOP");
         Thread.Sleep(1500);
