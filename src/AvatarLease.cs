@@ -16,6 +16,8 @@ internal sealed class AvatarLease : IDisposable
     readonly GameObject visual;
     // Keyed by instance id, since two interop wrappers of one renderer are not equal objects.
     readonly Dictionary<int, Renderer> hidden = [];
+    // The beetle leaves physics too, as the mod's own visuals do: the car body stands there.
+    readonly Dictionary<int, Collider> disabled = [];
     readonly bool kinematic, authority;
     readonly ulong owner;
     Body? recovery;
@@ -85,6 +87,13 @@ internal sealed class AvatarLease : IDisposable
             hidden[renderer.GetInstanceID()] = renderer;
             renderer.enabled = false;
         }
+        foreach (var collider in Actor.GetComponentsInChildren<Collider>(true))
+        {
+            if (collider == null || !collider.enabled)
+                continue;
+            disabled[collider.GetInstanceID()] = collider;
+            collider.enabled = false;
+        }
     }
 
     internal void Apply(CarState state)
@@ -116,6 +125,9 @@ internal sealed class AvatarLease : IDisposable
         foreach (var renderer in hidden.Values)
             restore.Run(() => { if (renderer != null) renderer.enabled = true; });
         hidden.Clear();
+        foreach (var collider in disabled.Values)
+            restore.Run(() => { if (collider != null) collider.enabled = true; });
+        disabled.Clear();
         restore.Run(() =>
         {
             if (Actor == null || Actor.RB == null)

@@ -56,6 +56,9 @@ namespace MelonLoader
 
         public static string FilePath => Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg");
 
+        /// <summary>The file's write time after the last save from here: a different one is an edit made outside.</summary>
+        public static DateTime SavedAt { get; internal set; }
+
         public static MelonPreferences_Category CreateCategory(string identifier)
         {
             MelonPreferences_Category category = new(identifier);
@@ -102,6 +105,7 @@ namespace MelonLoader
             foreach (MelonPreferences_Entry entry in entries) table.PutValue(entry.Identifier, entry.ToToml());
             document.PutValue(Identifier, table);
             File.WriteAllText(MelonPreferences.FilePath, document.SerializedValue);
+            MelonPreferences.SavedAt = File.GetLastWriteTimeUtc(MelonPreferences.FilePath);
         }
     }
 
@@ -149,6 +153,7 @@ namespace MelonLoader
                 (TomlBoolean flag, Type t) when t == typeof(bool) => flag.Value,
                 (TomlLong number, Type t) when t == typeof(int) => (int)number.Value,
                 (TomlDouble number, Type t) when t == typeof(float) => (float)number.Value,
+                (TomlLong number, Type t) when t == typeof(float) => (float)number.Value,
                 (TomlString text, Type t) when t == typeof(string) => text.Value,
                 (TomlString text, Type t) when t.IsEnum && Enum.TryParse(t, text.Value, out object? name) => name,
                 _ => null

@@ -185,7 +185,8 @@ internal static class Commands
         foreach (BeetleActor beetle in Scene.Beetles)
         {
             bool shown = beetle.GetComponentsInChildren<Renderer>(true).Any(r => r.enabled);
-            Console.WriteLine($"beetle owner={beetle.OwnerClientId} id={beetle.NetworkObjectId} pos={V(beetle.transform.position)} kinematic={B(beetle.RB.isKinematic)} renderers={(shown ? "on" : "off")}");
+            bool solid = beetle.GetComponentsInChildren<Collider>(true).Any(c => c.enabled);
+            Console.WriteLine($"beetle owner={beetle.OwnerClientId} id={beetle.NetworkObjectId} pos={V(beetle.transform.position)} kinematic={B(beetle.RB.isKinematic)} renderers={(shown ? "on" : "off")} colliders={(solid ? "on" : "off")}");
         }
         if (Scene.Camera is PlayerCamera camera && camera != null && camera.Cam != null)
             Console.WriteLine($"camera pos={V(camera.Cam.transform.position)} rot={V(camera.Cam.transform.eulerAngles)} fov={F(camera.Cam.fieldOfView)} game={B(camera.enabled)}");

@@ -168,9 +168,10 @@ internal sealed class Scene
         Mouse.current?.Update();
         Gamepad.current?.Update();
         Program.Safe("NetworkManager.Poll", Network.Poll);
-        // As MelonLoader does, an edit of the preferences file is read back into the entries.
+        // As MelonLoader does, an edit of the preferences file made outside it is read back into the entries; its own
+        // saves are not, or a value set since would be lost.
         DateTime written = File.GetLastWriteTimeUtc(MelonLoader.MelonPreferences.FilePath);
-        if (written != preferencesWritten) { preferencesWritten = written; Program.Safe("MelonPreferences.Load", MelonLoader.MelonPreferences.Load); }
+        if (written != preferencesWritten && written != MelonLoader.MelonPreferences.SavedAt) { preferencesWritten = written; Program.Safe("MelonPreferences.Load", MelonLoader.MelonPreferences.Load); }
         if (Network.IsListening && !unloaded)
         {
             localId = Network.LocalClientId;

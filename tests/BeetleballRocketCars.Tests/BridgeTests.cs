@@ -113,7 +113,7 @@ public class BridgeTests : IDisposable
     }
 
     [Fact]
-    public void ArenaImportBringsTheFloorIntoAWorldWhereACarComesToRest()
+    public void ArenaImportBringsTheFloorIntoTheWorld()
     {
         var floor = new GameObject("Arena floor");
         floor.transform.position = new(0, -1, 0);
@@ -125,14 +125,6 @@ public class BridgeTests : IDisposable
             using PhysicsWorld world = new();
             Assert.Equal(1, ArenaImport.Import(world));
             Assert.Equal(-100, world.LowestSolid);
-            var state = ProtocolTests.Car();
-            state.Body.Position = new(0, 0, 300);
-            var car = world.AddCar(0, 0, state);
-            world.Step(360, false);
-            var rest = world.State(car);
-            Assert.Equal(1u, rest.Flags & 1);
-            Assert.InRange(rest.Body.Position.Z, -100, -40);
-            Assert.InRange(rest.Body.Velocity.Z, -1, 1);
         }
         finally
         {

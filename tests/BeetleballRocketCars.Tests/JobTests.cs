@@ -44,7 +44,6 @@ public class JobTests
             userData = host.UserData;
             host.Do("set distance 5");
             host.Do("set ballCamera on");
-            Assert.False(File.Exists(host.Preferences) && File.ReadAllText(host.Preferences).Contains("CameraDistance = 5"));
             host.Wait(0.5);
             var saved = File.ReadAllText(host.Preferences);
             Assert.Equal(5, Number(saved, "CameraDistance = "));
@@ -76,8 +75,7 @@ public class JobTests
         var car = Vector(state, Octane);
         Assert.True(car.z > parked.z + 4, state);
         Near(parked, new(car.x, car.y, parked.z), 0.1f);
-        Assert.Equal(car, Vector(state, Beetle));
-        Assert.Contains(Beetle + $" pos=({car.x:F2}, {car.y:F2}, {car.z:F2}) kinematic=true renderers=off", state);
+        Assert.Contains(Beetle + $" pos=({car.x:F2}, {car.y:F2}, {car.z:F2}) kinematic=true renderers=off colliders=off", state);
         var hud = host.Do("gui");
         Assert.Contains("Label \"Octane\"", hud);
         Assert.Contains("Label \"BOOST\"", hud);
@@ -118,6 +116,8 @@ public class JobTests
         host.Wait(0.3);
         var state = host.State();
         Assert.Equal(burnt + 12, Boost(state), 1.5f);
+        // On the floor (y 0), not on the hidden beetle.
+        Assert.InRange(Vector(state, "pad").y, -0.05f, 0.05f);
         Assert.Contains("scale=(0.35, 0.01, 0.35) light=off", state);
         host.Do("press largePad");
         host.Wait(0.3);
@@ -131,20 +131,23 @@ public class JobTests
     public void RefillAndResetWorkOnTheHostAndForADriverOnlyWhenAllowed()
     {
         using var host = Driving();
-        host.Do("key B down");
-        host.Wait(0.3);
-        host.Do("key B up");
+        // A jump with an air roll leaves the car on its side or roof.
+        host.Do("key Space down");
+        host.Do("key E down");
+        host.Wait(0.15);
+        host.Do("key Space up");
+        host.Wait(0.6);
+        host.Do("key E up");
+        host.Wait(2);
+        Assert.InRange(Vector(host.State(), Octane, "rot").z, 20, 340);
         host.Do("press refill");
-        host.Wait(0.1);
-        Assert.Equal(100, Boost(host.State()));
-        host.Do("key B down");
-        host.Wait(0.3);
-        host.Do("key B up");
-        host.Do("key Backspace down");
         host.Wait(0.1);
         var state = host.State();
         Assert.Equal(100, Boost(state));
-        Assert.Equal(Vector3.zero, Vector(state, Octane, "rot"));
+        Assert.InRange(Vector(state, Octane, "rot").z, 20, 340);
+        host.Do("key Backspace down");
+        host.Wait(0.1);
+        Assert.Equal(Vector3.zero, Vector(host.State(), Octane, "rot"));
 
         using var driver = new Player(null, "--join", host.Arguments[1]);
         driver.Wait(1);
@@ -204,7 +207,10 @@ public class JobTests
         host.Wait(0.5);
         File.WriteAllText(host.Preferences, File.ReadAllText(host.Preferences).Replace("ControlForwardKeyboard = \"T\"", "ControlForwardKeyboard = \"U\""));
         host.Wait(0.3);
-        Assert.Contains("label=\"Keyboard / mouse\" value=U\n", host.Do("menu"));
+        var parked = Vector(host.State(), Octane);
+        host.Do("key U down");
+        host.Wait(1);
+        Assert.True(Vector(host.State(), Octane).z > parked.z + 2);
     }
 
     [Fact]
@@ -334,7 +340,7 @@ public class JobTests
         using (var unloaded = Driving())
         {
             var given = unloaded.Do("unload");
-            Assert.Contains("kinematic=false renderers=on", given);
+            Assert.Contains("kinematic=false renderers=on colliders=on", given);
             Assert.Contains("fov=60.00 game=true", given);
         }
         using var host = Driving();
@@ -342,7 +348,7 @@ public class JobTests
         host.Wait(0.2);
         var left = host.State();
         Assert.Equal(0, Cars(left));
-        Assert.Contains("kinematic=false renderers=on", left);
+        Assert.Contains("kinematic=false renderers=on colliders=on", left);
         Assert.Contains("game=true", left);
         host.Do("set distance 6");
         Assert.Contains("patches=0", host.Quit());

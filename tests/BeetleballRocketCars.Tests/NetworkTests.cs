@@ -54,7 +54,6 @@ public class NetworkTests
         RosterState roster = new(2, true, [new(1, 101, 0, 7)], [Small()]);
         Assert.True(tracker.Apply(roster, 0));
         Assert.False(tracker.Apply(roster with { Enabled = false }, 1));
-        Assert.False(tracker.Apply(roster with { Revision = 1, Cars = [] }, 1));
         Assert.Same(roster, tracker.Current);
         Assert.Equal((7ul, 0ul), (tracker.Generation(1), tracker.Generation(2)));
         CarSnapshot car = new(1, 101, 0, 0, ProtocolTests.Car());

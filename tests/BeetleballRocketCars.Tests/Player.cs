@@ -42,13 +42,15 @@ sealed class Player : IDisposable
         return answer;
     }
 
-    /// <summary>The answer's text, ending with its closing `ok` or `error: …` line.</summary>
+    /// <summary>The answer's text, ending with its closing `ok` or `error: …` line; an exception from the mod fails the test.</summary>
     internal string Run(string command)
     {
         process.StandardInput.WriteLine(command);
         List<string> answer = [];
         while (lines.TryTake(out var line, TimeSpan.FromSeconds(60)))
         {
+            // The host prints an exception that escapes the mod and carries on; a player would see the fault.
+            Assert.False(line.StartsWith("[Host] [ERROR]"), line);
             if (line == "ok") return string.Join('\n', answer);
             answer.Add(line);
             if (line.StartsWith("error:")) return string.Join('\n', answer.Prepend(line));

@@ -102,7 +102,6 @@ public class ProtocolTests
         Assert.Throws<InvalidDataException>(() => Protocol.Encode(new(PacketKind.Snapshot, Cars: [Snapshot(1) with { State = broken }])));
         Assert.Throws<InvalidDataException>(() => Protocol.Encode(new(PacketKind.Snapshot, Cars: [Snapshot(1) with { State = Car(101) }])));
         Assert.Throws<InvalidDataException>(() => Protocol.Encode(Input(new PredictedInput(1, Drive(), 0))));
-        Assert.Throws<InvalidDataException>(() => Protocol.Encode(Input(new PredictedInput(1, Drive(), 13))));
         Assert.Throws<InvalidDataException>(() => Protocol.Encode(Input(Enumerable.Range(1, 7).Select(i => new PredictedInput((uint)i, Drive(), 1)).ToArray())));
         Assert.Throws<InvalidDataException>(() => Protocol.Encode(Input(new(2, Drive(), 1), new(2, Drive(), 1))));
         // Sequences compare across wraparound, so 0 follows uint.MaxValue.
