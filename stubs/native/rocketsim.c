@@ -1,12 +1,12 @@
 /* Stand-in for BeetleballRocketSim.dll, the native RocketSim car simulator the mod loads. This is
    NOT the real simulator: the real one cannot be had here, so this is a plain physics model written
-   from the mod's rc_* calls (DESIGN.md, "Native ABI"): arena triangles, cars on a ray-found ground,
-   boost pads, game-driven balls and beetle proxies, all computed from the inputs. Units are the
-   simulator's: 100 per Unity unit, X forward, Y right, Z up, 120 ticks a second. Angular velocity
-   w turns a vector v at dv/dt = w x v in these axes, so a Unity swizzle keeps its meaning. */
+   from the mod's rc_* calls (declared in src/Native.cs; the structs below match src/Values.cs field
+   for field): arena triangles, cars on a ray-found ground, boost pads, game-driven balls and beetle
+   proxies, all computed from the inputs. Units are the simulator's: 100 per Unity unit, X forward,
+   Y right, Z up, 120 ticks a second. Angular velocity w turns a vector v at dv/dt = w x v in these
+   axes, so a Unity swizzle keeps its meaning. */
 #include <math.h>
 #include <stdarg.h>
-#include <stddef.h>
 #include <inttypes.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -17,8 +17,6 @@
 #define RIDE 17.0f  /* height of the car origin over the ground when resting on its wheels */
 #define CAR_MASS 180.0f
 #define BALL_MASS 30.0f
-#define MAX_TICKS 72000
-#define MAX_COUNT (1 << 26)
 
 typedef struct { float X, Y, Z; } F3;
 typedef struct { float X, Y, Z, W; } F4;
@@ -41,13 +39,13 @@ typedef struct { Body Pose; int Kind; F3 HalfSize; float Radius, HalfHeight; } A
 enum { JUMPED = 1, DOUBLE_JUMPED = 2, FLIPPED = 4, FLIPPING = 8 };
 
 typedef struct { F3 a, e1, e2, n, lo, hi; } Tri;
-typedef struct { int id, preset, team; CarState s; Controls in; F3 wallNormal; uint64_t wallTick; } Car;
+typedef struct { int id, preset, team; CarState s; Controls in; } Car;
 typedef struct { uint64_t id; Body b; float radius; F3 dv, dw; int touch; } Ball;
 typedef struct { uint64_t id; Body pose; ActorShape shapes[16]; int count; float mass; F3 af, lf, dv, dw; } Actor;
 typedef struct World {
     Tri *tris; int ntris, ctris; Car *cars; int ncars, ccars; Ball *balls; int nballs, cballs;
     Actor *actors; int nactors, cactors; PadState *pads; int npads, cpads;
-    uint64_t tick; int nextId; struct World *next;
+    uint64_t tick; int nextId;
 } World;
 typedef struct { F3 c, ax[3]; float e[3]; } Box;
 
@@ -86,12 +84,6 @@ static float *at(F4 *f, int i) { return &f->X + i; }
 /* A direction given in a body's frame (forward, right, up) turned into world axes. */
 static F3 toWorld(const Body *b, F3 p) { return add(add(mul(b->Forward, p.X), mul(b->Right, p.Y)), mul(b->Up, p.Z)); }
 static F3 turn(F3 v, F3 k, float a) { return add(add(mul(v, cosf(a)), mul(cross(k, v), sinf(a))), mul(k, dot(k, v) * (1 - cosf(a)))); }
-static int allFinite(const void *p, size_t bytes)
-{
-    const float *f = p;
-    for (size_t i = 0; i < bytes / sizeof(float); i++) if (!isfinite(f[i])) return 0;
-    return 1;
-}
 
 /* Makes the basis orthonormal (right = up x forward, up = forward x right); a degenerate one becomes
    the identity, so a default Body from the host is usable. */
@@ -109,32 +101,18 @@ static void align(Body *b, F3 up)
     b->Forward = f; b->Right = cross(up, f); b->Up = up;
 }
 
-/* Only worlds this library created are accepted as handles: the list is searched, never trusted. */
-static World *worlds;
-static char lockFlag;
-static void lock(void) { while (__atomic_test_and_set(&lockFlag, __ATOMIC_ACQUIRE)) { } }
-static void unlock(void) { __atomic_clear(&lockFlag, __ATOMIC_RELEASE); }
-static World *find(void *handle)
-{
-    World *w;
-    lock(); for (w = worlds; w && w != handle; w = w->next) { } unlock();
-    if (!w) fail("invalid world handle %p", handle);
-    return w;
-}
-#define WORLD World *w = find(world); if (!w) return 1
 #define GROW(a, n, c) if ((n) >= (c)) { int nc = (c) ? (c) * 2 : 8; void *p = realloc((a), nc * sizeof *(a)); if (!p) return fail("out of memory"); (a) = p; (c) = nc; }
 
-/* Lookups by id set the error when the id is unknown. */
-#define FIND(T, name, list, count, Id, Print) static T *name(World *w, Id id) { \
-    for (int i = 0; i < w->count; i++) if (w->list[i].id == id) return &w->list[i]; \
-    fail("unknown " #T " id %" Print, id); return NULL; }
-FIND(Car, findCar, cars, ncars, int, "d")
-FIND(Ball, findBall, balls, nballs, uint64_t, PRIu64)
-FIND(Actor, findActor, actors, nactors, uint64_t, PRIu64)
-#define NONNULL(p) if (!(p)) return fail("%s: " #p " is NULL", __func__)
-#define CAR WORLD; Car *c = findCar(w, id); if (!c) return 1
-#define BALL WORLD; Ball *ball = findBall(w, id); if (!ball) return 1
-#define ACTOR WORLD; Actor *a = findActor(w, id); if (!a) return 1
+/* Lookups by id set the error when the id is unknown; a removal moves the last entry into the gap. */
+#define BY_ID(T, list, count, Id, Print, remove) \
+    static T *find##T(World *w, Id id) { \
+        for (int i = 0; i < w->count; i++) if (w->list[i].id == id) return &w->list[i]; \
+        fail("unknown " #T " id %" Print, id); return NULL; } \
+    API int remove(World *w, Id id) { T *x = find##T(w, id); if (!x) return 1; *x = w->list[--w->count]; return 0; }
+BY_ID(Car, cars, ncars, int, "d", rc_car_remove)
+BY_ID(Ball, balls, nballs, uint64_t, PRIu64, rc_ball_remove)
+BY_ID(Actor, actors, nactors, uint64_t, PRIu64, rc_actor_remove)
+#define CAR Car *c = findCar(w, id); if (!c) return 1
 
 /* Bounding boxes first: most triangles are far from any one query. */
 static int apart(const Tri *t, F3 lo, F3 hi)
@@ -247,13 +225,13 @@ static void drive(World *w, Car *c, int unlimited)
     float height = t >= 0 ? (t - 30) * dot(b->Up, n) : 1e30f;
     int ground = t >= 0 && height <= RIDE + 4 && dot(b->Up, n) > 0.5f && dot(b->Velocity, n) < 100;
     int boosting = in.Boost && (unlimited || s->Boost > 0);
-    float fs = dot(b->Velocity, b->Forward), speed = fabsf(fs), acc = 0, brake = 0, lateral = 0, before = fs;
+    float fs = dot(b->Velocity, b->Forward), speed = fabsf(fs), acc = 0, brake = 0, lateral = 0;
     if (ground) {
         b->Position = mad(b->Position, n, RIDE - height);
         align(b, n);
         float into = dot(b->Velocity, n);
         if (into < 0) b->Velocity = mad(b->Velocity, n, -into);
-        d->ContactNormal = n; d->JumpTimers.Z = 0; d->Flags = 0;
+        d->Flags = 0;
         float throttle = boosting ? 1 : in.Throttle, ls = dot(b->Velocity, b->Right);
         if (fabsf(throttle) > 0.01f) { if (fs * throttle < 0 && speed > 1) brake = 3500; else acc = throttle * engine(speed); }
         else brake = 525;
@@ -264,14 +242,9 @@ static void drive(World *w, Car *c, int unlimited)
         b->AngularVelocity = mul(b->Up, in.Steer * curvature(speed) * fs * (in.Handbrake ? 1.4f : 1));
         if (edge) { b->Velocity = mad(b->Velocity, b->Up, 291.667f); d->Flags = JUMPED; d->JumpTimers.X = 0; ground = 0; }
     } else {
-        d->JumpTimers.Z += DT;
         if (d->Flags & JUMPED) d->JumpTimers.X += DT;
         b->Velocity.Z -= 650 * DT;
-        if (edge && c->wallTick && w->tick + 1 - c->wallTick < 3 && c->wallNormal.Z > 0.7f) {
-            /* Stuck on the roof or a side: a jump rights the car, as the real game's auto-roll does. */
-            align(b, c->wallNormal); b->Position = mad(b->Position, c->wallNormal, 25);
-            b->Velocity = mad(b->Velocity, c->wallNormal, 200); b->AngularVelocity = v3(0, 0, 0);
-        } else if (edge && canFlip(d)) {
+        if (edge && canFlip(d)) {
             float dx = -in.Pitch, dy = in.Yaw + in.Roll, dl = sqrtf(dx * dx + dy * dy);
             if (fabsf(in.Pitch) + fabsf(in.Yaw) + fabsf(in.Roll) >= 0.5f && dl > 0.1f) {
                 dx /= dl; dy /= dl;
@@ -293,7 +266,6 @@ static void drive(World *w, Car *c, int unlimited)
         }
     }
     if (boosting) { b->Velocity = mad(b->Velocity, b->Forward, 991.667f * DT); s->Boost = unlimited ? s->Boost : fmaxf(0, s->Boost - 33.3f * DT); }
-    d->BoostTimers.X = boosting ? d->BoostTimers.X + DT : 0; d->BoostTimers.Y = boosting ? 0 : d->BoostTimers.Y + DT;
     b->Velocity = cap(b->Velocity, 2300);
     b->Position = mad(b->Position, b->Velocity, DT);
     float spin = len(b->AngularVelocity);
@@ -303,8 +275,7 @@ static void drive(World *w, Car *c, int unlimited)
     }
     orthonormal(b);
     s->Flags = (ground ? 1u : 0) | (len(b->Velocity) >= 2200 ? 2u : 0) | (ground || canFlip(d) ? 4u : 0) | (boosting ? 8u : 0);
-    /* Wheels: a ray down from each mount gives contact and how far the wheel hangs below it. */
-    s->Wheels = 0;
+    /* Wheels: a ray down from each mount gives how far the wheel hangs below it. */
     float steer = in.Steer * atanf((k->Front.X - k->Rear.X) * curvature(fabsf(fs)));
     for (int i = 0; i < 4; i++) {
         F3 m = i < 2 ? k->Front : k->Rear; float radius = i < 2 ? k->FrontRadius : k->RearRadius, rest = REST[c->preset][i / 2];
@@ -312,14 +283,9 @@ static void drive(World *w, Car *c, int unlimited)
         F3 wn, mount = add(b->Position, toWorld(b, m));
         float hit = height < RIDE + 80 ? ray(w, mad(mount, b->Up, 10), mul(b->Up, -1), rest + radius + 12, &wn) : -1;
         int touching = hit >= 0 && hit - 10 <= rest + radius + 1;
-        float share = touching ? CAR_MASS / 4 : 0; /* each touching wheel carries a quarter of the forces */
-        s->Wheels |= touching ? 1u << i : 0;
         *at(&s->Suspension, i) = touching ? clampf(hit - 10 - radius, 0, rest) : rest; *at(&s->Steering, i) = i < 2 ? steer : 0;
-        *at(&s->Engine, i) = acc * share; *at(&s->Brake, i) = brake * share;
-        *at(&s->Lateral, i) = lateral / DT * share; *at(&s->Longitudinal, i) = (fs - before) / DT * share;
     }
-    d->ContactTimers.X += DT; d->ContactTimers.Y += DT; d->ContactTimers.Z += DT;
-    d->LastControls = in; d->TicksSinceSet++;
+    d->LastControls = in;
 }
 
 /* The hitbox against the arena: pushed out of any triangle it overlaps, to the side it came from. */
@@ -339,11 +305,10 @@ static void arena(World *w, Car *c)
         b->Position = mad(b->Position, n, r - side); x.c = mad(x.c, n, r - side);
         float into = dot(b->Velocity, n);
         if (into < 0) b->Velocity = mad(b->Velocity, n, -into);
-        c->wallNormal = n; c->wallTick = w->tick + 1;
     }
 }
 
-static void bump(World *w, Car *a, Car *b)
+static void bump(Car *a, Car *b)
 {
     Box x = carBox(a), y = carBox(b); F3 n; float depth;
     if (!boxBox(&x, &y, &n, &depth)) return;
@@ -352,12 +317,9 @@ static void bump(World *w, Car *a, Car *b)
     if (closing <= 0) return;
     /* Equal masses: the velocities along the contact normal are exchanged. */
     a->s.Body.Velocity = mad(a->s.Body.Velocity, n, -closing); b->s.Body.Velocity = mad(b->s.Body.Velocity, n, closing);
-    a->s.Dynamics.ContactCar = (uint32_t)b->id; b->s.Dynamics.ContactCar = (uint32_t)a->id;
-    a->s.Dynamics.ContactTimers.X = b->s.Dynamics.ContactTimers.X = 0;
-    a->s.Dynamics.ExtraHitTick = b->s.Dynamics.ExtraHitTick = w->tick;
 }
 
-static void hitBall(World *w, Car *c, Ball *ball)
+static void hitBall(Car *c, Ball *ball)
 {
     Body *b = &c->s.Body; Box x = carBox(c); F3 n; float depth;
     if (!sphereBox(&x, ball->b.Position, ball->radius, &n, &depth)) return;
@@ -374,9 +336,6 @@ static void hitBall(World *w, Car *c, Ball *ball)
     ball->b.Velocity = add(ball->b.Velocity, dv); ball->b.AngularVelocity = add(ball->b.AngularVelocity, dw);
     ball->dv = add(ball->dv, dv); ball->dw = add(ball->dw, dw); ball->touch = c->id;
     b->Velocity = mad(b->Velocity, dv, -BALL_MASS / CAR_MASS);
-    CarDynamics *d = &c->s.Dynamics; F3 r = sub(contact, b->Position);
-    d->HitPosition = contact; d->HitRelative = v3(dot(r, b->Forward), dot(r, b->Right), dot(r, b->Up));
-    d->HitVelocity = ball->b.Velocity; d->HitTick = w->tick; d->ContactTimers.Y = 0;
 }
 
 static void pushActor(Car *c, Actor *a)
@@ -403,7 +362,6 @@ static void pushActor(Car *c, Actor *a)
             a->pose.Velocity = add(a->pose.Velocity, dv); a->pose.AngularVelocity = add(a->pose.AngularVelocity, dw);
             a->dv = add(a->dv, dv); a->dw = add(a->dw, dw);
             b->Velocity = mad(b->Velocity, n, -impulse / CAR_MASS);
-            c->s.Dynamics.ContactTimers.Z = 0;
         }
         return;
     }
@@ -413,10 +371,10 @@ static void advance(World *w, int unlimited)
 {
     for (int i = 0; i < w->ncars; i++) drive(w, &w->cars[i], unlimited);
     for (int i = 0; i < w->ncars; i++) arena(w, &w->cars[i]);
-    for (int i = 0; i < w->ncars; i++) for (int j = i + 1; j < w->ncars; j++) bump(w, &w->cars[i], &w->cars[j]);
+    for (int i = 0; i < w->ncars; i++) for (int j = i + 1; j < w->ncars; j++) bump(&w->cars[i], &w->cars[j]);
     for (int i = 0; i < w->ncars; i++) {
         Car *c = &w->cars[i];
-        for (int j = 0; j < w->nballs; j++) hitBall(w, c, &w->balls[j]);
+        for (int j = 0; j < w->nballs; j++) hitBall(c, &w->balls[j]);
         for (int j = 0; j < w->nactors; j++) pushActor(c, &w->actors[j]);
     }
     for (int p = 0; p < w->npads; p++) {
@@ -436,42 +394,26 @@ static void advance(World *w, int unlimited)
     w->tick++;
 }
 
-API int rc_world_create(void **world)
+API int rc_world_create(World **world)
 {
-    NONNULL(world);
     World *w = calloc(1, sizeof *w);
     if (!w) return fail("out of memory");
     w->nextId = 1;
-    lock(); w->next = worlds; worlds = w; unlock();
     *world = w; return 0;
 }
-API int rc_world_destroy(void *world)
+API int rc_world_destroy(World *w)
 {
-    lock();
-    World **p = &worlds;
-    while (*p && *p != world) p = &(*p)->next;
-    World *w = *p;
-    if (w) *p = w->next;
-    unlock();
-    if (!w) return fail("invalid world handle %p", world);
     free(w->tris); free(w->cars); free(w->balls); free(w->actors); free(w->pads); free(w);
     return 0;
 }
-API int rc_world_step(void *world, int ticks, int unlimitedBoost)
+API int rc_world_step(World *w, int ticks, int unlimitedBoost)
 {
-    WORLD;
-    if (ticks < 0 || ticks > MAX_TICKS) return fail("tick count %d out of range 0..%d", ticks, MAX_TICKS);
     for (int i = 0; i < ticks; i++) advance(w, unlimitedBoost != 0);
     return 0;
 }
-API int rc_mesh_add(void *world, const F3 *vertices, int vertexCount, const int *indices, int indexCount)
+API int rc_mesh_add(World *w, const F3 *vertices, int vertexCount, const int *indices, int indexCount)
 {
-    WORLD;
-    if (vertexCount < 0 || indexCount < 0 || vertexCount > MAX_COUNT || indexCount > MAX_COUNT) return fail("mesh counts out of range");
-    if (indexCount % 3) return fail("index count %d is not a multiple of 3", indexCount);
-    if ((vertexCount && !vertices) || (indexCount && !indices)) return fail("mesh arrays are NULL");
-    if (!allFinite(vertices, vertexCount * sizeof(F3))) return fail("mesh vertices are not finite");
-    for (int i = 0; i < indexCount; i++) if (indices[i] < 0 || indices[i] >= vertexCount) return fail("index %d out of range", indices[i]);
+    (void)vertexCount; /* the indices say which vertices are used */
     for (int i = 0; i < indexCount; i += 3) {
         F3 a = vertices[indices[i]], b = vertices[indices[i + 1]], c = vertices[indices[i + 2]];
         Tri t = {a, sub(b, a), sub(c, a), norm(cross(sub(b, a), sub(c, a))),
@@ -483,176 +425,82 @@ API int rc_mesh_add(void *world, const F3 *vertices, int vertexCount, const int 
     }
     return 0;
 }
-API int rc_config(int preset, CarConfig *config)
+API int rc_config(int preset, CarConfig *config) { *config = CONFIGS[preset]; return 0; }
+API int rc_car_add(World *w, int preset, int team, CarState state, int *id)
 {
-    NONNULL(config);
-    if (preset < 0 || preset > 5) return fail("unknown car preset %d", preset);
-    *config = CONFIGS[preset]; return 0;
-}
-static int validState(CarState *state)
-{
-    if (!allFinite(state, offsetof(CarState, Flags)) || !allFinite(&state->Suspension, sizeof(F4) * 2)) return fail("car state is not finite");
-    orthonormal(&state->Body); state->Boost = clampf(state->Boost, 0, 100);
-    return 0;
-}
-API int rc_car_add(void *world, int preset, int team, CarState state, int *id)
-{
-    WORLD;
-    NONNULL(id);
-    if (preset < 0 || preset > 5) return fail("unknown car preset %d", preset);
-    if (team < 0 || team > 1) return fail("team %d is neither 0 nor 1", team);
-    if (validState(&state)) return 1;
+    orthonormal(&state.Body);
     GROW(w->cars, w->ncars, w->ccars);
     Car *c = &w->cars[w->ncars++];
     memset(c, 0, sizeof *c);
-    c->id = w->nextId++; c->preset = preset; c->team = team; c->s = state; c->s.Dynamics.TicksSinceSet = 0;
+    c->id = w->nextId++; c->preset = preset; c->team = team; c->s = state;
     *id = c->id; return 0;
 }
-API int rc_car_remove(void *world, int id)
+API int rc_car_input(World *w, int id, Controls controls) { CAR; c->in = controls; return 0; }
+API int rc_car_state(World *w, int id, CarState *state) { CAR; *state = c->s; return 0; }
+API int rc_car_reconcile(World *w, int id, CarState state, uint64_t tick)
 {
     CAR;
-    *c = w->cars[--w->ncars]; return 0;
+    orthonormal(&state.Body);
+    c->s = state; w->tick = tick; return 0;
 }
-API int rc_car_input(void *world, int id, Controls controls)
+API int rc_car_reset(World *w, int id, CarState state)
 {
     CAR;
-    if (!allFinite(&controls, 5 * sizeof(float))) return fail("controls are not finite");
-    for (float *axis = &controls.Throttle; axis <= &controls.Roll; axis++) *axis = clampf(*axis, -1, 1);
-    controls.Jump = controls.Jump != 0; controls.Boost = controls.Boost != 0; controls.Handbrake = controls.Handbrake != 0;
-    c->in = controls; return 0;
-}
-API int rc_car_state(void *world, int id, CarState *state)
-{
-    CAR;
-    NONNULL(state);
-    *state = c->s; return 0;
-}
-API int rc_car_reconcile(void *world, int id, CarState state, uint64_t tick)
-{
-    CAR;
-    if (validState(&state)) return 1;
-    c->s = state; w->tick = tick; c->wallTick = 0; return 0;
-}
-API int rc_car_reset(void *world, int id, CarState state)
-{
-    CAR;
-    if (validState(&state)) return 1;
+    orthonormal(&state.Body);
     /* The held controls stay as the last ones, so a jump held through a reset does not fire. */
     memset(&state.Dynamics, 0, sizeof state.Dynamics);
-    state.Dynamics.LastControls = c->in; state.Dynamics.ContactNormal = v3(0, 0, 1);
-    c->s = state; c->wallTick = 0; return 0;
+    state.Dynamics.LastControls = c->in;
+    c->s = state; return 0;
 }
-API int rc_car_correct(void *world, int id, CarState state)
+API int rc_car_correct(World *w, int id, CarState state)
 {
     CAR;
-    if (validState(&state)) return 1;
+    orthonormal(&state.Body);
     state.Dynamics = c->s.Dynamics; c->s = state; return 0;
 }
-API int rc_pad_add(void *world, F3 position, int large)
+API int rc_pad_add(World *w, F3 position, int large)
 {
-    WORLD;
-    if (!allFinite(&position, sizeof position)) return fail("pad position is not finite");
     GROW(w->pads, w->npads, w->cpads);
     PadState pad = {position, 0, large ? 3u : 1u};
     w->pads[w->npads++] = pad; return 0;
 }
-API int rc_pad_clear(void *world) { WORLD; w->npads = 0; return 0; }
-API int rc_pad_count(void *world, int *count)
+API int rc_pad_clear(World *w) { w->npads = 0; return 0; }
+API int rc_pad_count(World *w, int *count) { *count = w->npads; return 0; }
+API int rc_pad_get(World *w, int index, PadState *pad) { *pad = w->pads[index]; return 0; }
+API int rc_pad_set(World *w, int index, PadState pad)
 {
-    WORLD;
-    NONNULL(count);
-    *count = w->npads; return 0;
-}
-API int rc_pad_get(void *world, int index, PadState *pad)
-{
-    WORLD;
-    NONNULL(pad);
-    if (index < 0 || index >= w->npads) return fail("pad index %d out of range 0..%d", index, w->npads - 1);
-    *pad = w->pads[index]; return 0;
-}
-API int rc_pad_set(void *world, int index, PadState pad)
-{
-    WORLD;
-    if (index < 0 || index >= w->npads) return fail("pad index %d out of range 0..%d", index, w->npads - 1);
-    if (!isfinite(pad.Cooldown)) return fail("pad cooldown is not finite");
     w->pads[index].Cooldown = fmaxf(0, pad.Cooldown); w->pads[index].Flags = pad.Flags & 3u; return 0;
 }
+/* Balls and actors are set by id every step: the entry with the id, or a new zeroed one. */
+#define SET(T, x, list, n, size) T *x = NULL; \
+    for (int i = 0; i < w->n; i++) if (w->list[i].id == id) x = &w->list[i]; \
+    if (!x) { GROW(w->list, w->n, w->size); x = &w->list[w->n++]; memset(x, 0, sizeof *x); x->id = id; }
 /* Hands out the velocity change gathered since the last call and starts gathering anew. */
-static int take(F3 *dv, F3 *dw, F3 *force, F3 *torque)
+#define DELTA(T, name) API int name(World *w, uint64_t id, F3 *force, F3 *torque) { \
+    T *x = find##T(w, id); if (!x) return 1; \
+    *force = x->dv; *torque = x->dw; x->dv = x->dw = v3(0, 0, 0); return 0; }
+API int rc_ball_set(World *w, uint64_t id, Body body, float radius)
 {
-    NONNULL(force); NONNULL(torque);
-    *force = *dv; *torque = *dw; *dv = *dw = v3(0, 0, 0); return 0;
-}
-API int rc_ball_set(void *world, uint64_t id, Body body, float radius)
-{
-    WORLD;
-    if (!allFinite(&body, sizeof body)) return fail("ball body is not finite");
-    if (!(radius > 0) || !isfinite(radius)) return fail("ball radius %g is not positive", radius);
+    SET(Ball, ball, balls, nballs, cballs);
     orthonormal(&body);
-    Ball *ball = NULL;
-    for (int i = 0; i < w->nballs; i++) if (w->balls[i].id == id) ball = &w->balls[i];
-    if (!ball) {
-        GROW(w->balls, w->nballs, w->cballs);
-        ball = &w->balls[w->nballs++]; memset(ball, 0, sizeof *ball); ball->id = id;
-    }
     ball->b = body; ball->radius = radius; return 0;
 }
-API int rc_ball_get(void *world, uint64_t id, Body *body)
+API int rc_ball_get(World *w, uint64_t id, Body *body)
 {
-    BALL;
-    NONNULL(body);
+    Ball *ball = findBall(w, id); if (!ball) return 1;
     *body = ball->b; return 0;
 }
-API int rc_ball_remove(void *world, uint64_t id)
+DELTA(Ball, rc_ball_delta)
+API int rc_ball_touch(World *w, uint64_t id)
 {
-    BALL;
-    *ball = w->balls[--w->nballs]; return 0;
-}
-API int rc_ball_delta(void *world, uint64_t id, F3 *force, F3 *torque)
-{
-    BALL;
-    return take(&ball->dv, &ball->dw, force, torque);
-}
-API int rc_ball_touch(void *world, uint64_t id)
-{
-    World *w = find(world); Ball *ball = w ? findBall(w, id) : NULL;
+    Ball *ball = findBall(w, id);
     return ball ? ball->touch : 0;
 }
-API int rc_actor_set(void *world, uint64_t id, Body pose, const ActorShape *shapes, int count, float mass, F3 angularFree, F3 linearFree)
+API int rc_actor_set(World *w, uint64_t id, Body pose, const ActorShape *shapes, int count, float mass, F3 angularFree, F3 linearFree)
 {
-    WORLD;
-    if (count < 1 || count > 16) return fail("shape count %d out of range 1..16", count);
-    NONNULL(shapes);
-    if (!(mass > 0) || !isfinite(mass)) return fail("actor mass %g is not positive", mass);
-    if (!allFinite(&pose, sizeof pose) || !allFinite(&angularFree, sizeof(F3)) || !allFinite(&linearFree, sizeof(F3))) return fail("actor pose is not finite");
-    for (int i = 0; i < count; i++) {
-        const ActorShape *s = &shapes[i];
-        if (s->Kind < 0 || s->Kind > 2) return fail("shape %d has unknown kind %d", i, s->Kind);
-        if (!allFinite(&s->Pose, sizeof s->Pose) || !allFinite(&s->HalfSize, sizeof(F3) + 2 * sizeof(float))) return fail("shape %d is not finite", i);
-    }
-    Actor *a = NULL;
-    for (int i = 0; i < w->nactors; i++) if (w->actors[i].id == id) a = &w->actors[i];
-    if (!a) {
-        GROW(w->actors, w->nactors, w->cactors);
-        a = &w->actors[w->nactors++]; memset(a, 0, sizeof *a); a->id = id;
-    }
+    SET(Actor, a, actors, nactors, cactors);
     orthonormal(&pose);
     a->pose = pose; a->count = count; a->mass = mass; a->af = angularFree; a->lf = linearFree;
-    memcpy(a->shapes, shapes, count * sizeof *shapes);
-    for (int i = 0; i < count; i++) {
-        ActorShape *s = &a->shapes[i];
-        orthonormal(&s->Pose);
-        s->HalfSize = v3(fabsf(s->HalfSize.X), fabsf(s->HalfSize.Y), fabsf(s->HalfSize.Z)); s->Radius = fabsf(s->Radius); s->HalfHeight = fabsf(s->HalfHeight);
-    }
-    return 0;
+    memcpy(a->shapes, shapes, count * sizeof *shapes); return 0;
 }
-API int rc_actor_remove(void *world, uint64_t id)
-{
-    ACTOR;
-    *a = w->actors[--w->nactors]; return 0;
-}
-API int rc_actor_delta(void *world, uint64_t id, F3 *force, F3 *torque)
-{
-    ACTOR;
-    return take(&a->dv, &a->dw, force, torque);
-}
+DELTA(Actor, rc_actor_delta)
