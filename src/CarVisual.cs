@@ -38,7 +38,7 @@ internal static class CarVisual
         // 32-bit indices allow models with more than 65535 vertices.
         var mesh = new Mesh { name = "Rocket Cars " + name, indexFormat = IndexFormat.UInt32 };
         var vertices = new Il2CppStructArray<Vector3>(data.Vertices.Length);
-        var uv = new Il2CppStructArray<Vector2>(data.UV.Length);
+        var uv = new Il2CppStructArray<Vector2>(data.Vertices.Length);
         // UV is indexed with the vertex index, so the model must hold at least as many UV entries
         // as vertices.
         for (var i = 0; i < data.Vertices.Length; i++)

@@ -153,8 +153,8 @@ internal sealed class InputBinding
         var parsed = Parse(value, canonical);
         if (parsed.Chords.Any(c => c.Any(t => t.StartsWith("Mouse", StringComparison.Ordinal))))
             throw new ArgumentException("Use the Rocket Cars controls page to change mouse bindings.");
-        // Mouse chords are kept and put after the new keyboard chords, but they are not removed
-        // from the parsed list, so the result may hold more than four alternatives.
-        return new(parsed.Chords.Concat(Chords.Where(c => c.Any(t => t.StartsWith("Mouse", StringComparison.Ordinal)))).ToArray());
+        // Only the primary keyboard chord is replaced: keyboard alternatives and mouse chords are
+        // kept after the new chords, so the result may hold more than four alternatives.
+        return new(parsed.Chords.Concat(Chords.Where(c => string.Join("+", c) != PrimaryKeyboard)).ToArray());
     }
 }

@@ -302,12 +302,12 @@ namespace BeetleballRocketCars {
             Dictionary<CarAction, float> levels = actionBindings.ToDictionary(pair => pair.Key, pair => pair.Value.Read(deadzone!.Value));
             bool blocked = DrivingInput.Blocked();
             // Levels are forced to zero when not driving or when there is no local car, so the
-            // mixer and edge detector see released controls rather than stale ones.
+            // mixer sees released controls rather than stale ones.
             mappedControls = ControlMixer.Mix(action => drive!.Value && Local != null ? levels.GetValueOrDefault(action) : 0f, blocked);
             bool textEntering = DrivingInput.TextEntryBlocked();
-            // Edges are updated before the Local check, so a press held while not driving cannot
-            // fire as a new press when a car appears.
-            HashSet<CarAction> edges = controlEdges.Update(action => drive!.Value && Local != null ? levels.GetValueOrDefault(action) : 0f, textEntering);
+            // Edges are updated with the real levels before the Local check, so a press held while
+            // not driving cannot fire as a new press when a car appears.
+            HashSet<CarAction> edges = controlEdges.Update(action => levels.GetValueOrDefault(action), textEntering);
             if (Local == null) return default;
             if (edges.Contains(CarAction.Pause)) {
                 PauseMenu? pause = UnityEngine.Object.FindObjectOfType<PauseMenu>();
@@ -853,6 +853,8 @@ namespace BeetleballRocketCars {
         private PadState[] PadStates() => world?.Pads() ?? Array.Empty<PadState>();
         private void PlacePad(bool big) {
             if (network?.IsHost != true || world == null || Local is not AvatarLease car) { status = "Drive a car in your hosted custom lobby before placing boost pads."; return; }
+            // A roster carries at most 64 pads; one more would fault every send of it.
+            if (PadStates().Length >= 64) { status = "At most 64 boost pads can be placed."; return; }
             // Pads need ground below within about 10 units that is close to level, with the
             // surface normal's y at 0.7 or more.
             if (!Physics.Raycast(car.Actor.transform.position + Vector3.up * 2, Vector3.down, out RaycastHit hit, 10f, -1, QueryTriggerInteraction.Ignore) || hit.normal.y < 0.7f) { status = "Place boost pads on a level ground surface."; return; }

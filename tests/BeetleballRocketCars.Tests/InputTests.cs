@@ -55,7 +55,7 @@ public class InputTests
         Assert.Equal("None", InputBinding.Parse("none", DrivingInput.CanonicalKeyboard).Text);
         foreach (var text in new[] { "A|B|C|D|E", "A+B+C+D+E", "A+a", "Nope", "A+", new string(' ', 128) + "A" })
             Assert.Throws<ArgumentException>(() => InputBinding.Parse(text, DrivingInput.CanonicalKeyboard));
-        Assert.Equal("T | MouseLeft", binding.ReplaceKeyboard("t", DrivingInput.CanonicalKeyboard).Text);
+        Assert.Equal("T | Ctrl+K | MouseLeft", binding.ReplaceKeyboard("t", DrivingInput.CanonicalKeyboard).Text);
         Assert.Throws<ArgumentException>(() => binding.ReplaceKeyboard("MouseRight", DrivingInput.CanonicalKeyboard));
         Assert.Equal("B", InputBinding.Parse("MouseLeft | B", DrivingInput.CanonicalKeyboard).PrimaryKeyboard);
     }

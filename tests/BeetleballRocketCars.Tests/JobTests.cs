@@ -186,6 +186,12 @@ public class JobTests
         host.Do("set drive off");
         host.Wait(0.2);
         Assert.Contains("fov=60.00 game=true", host.State());
+        // C held while the car comes back is no fresh press of the ball camera toggle.
+        host.Do("key C down");
+        host.Wait(0.2);
+        host.Do("set drive on");
+        host.Wait(0.5);
+        Assert.Contains("label=\"Look at nearest ball\" value=on", host.Do("menu"));
     }
 
     [Fact]
@@ -202,10 +208,12 @@ public class JobTests
         Assert.True(Vector(host.State(), Octane).z > 2);
         host.Do("press restoreControl");
         Assert.Contains("value=W\n", host.Do("menu"));
+        host.Do("set keyboardControl W | UpArrow");
+        // The hub replaces only the primary key; the alternative stays.
         host.Do("bind landavan.rocketcars.Forward T");
-        Assert.Contains("label=\"Keyboard / mouse\" value=T\n", host.Do("menu"));
+        Assert.Contains("label=\"Keyboard / mouse\" value=T | UpArrow\n", host.Do("menu"));
         host.Wait(0.5);
-        File.WriteAllText(host.Preferences, File.ReadAllText(host.Preferences).Replace("ControlForwardKeyboard = \"T\"", "ControlForwardKeyboard = \"U\""));
+        File.WriteAllText(host.Preferences, File.ReadAllText(host.Preferences).Replace("ControlForwardKeyboard = \"T | UpArrow\"", "ControlForwardKeyboard = \"U\""));
         host.Wait(0.3);
         var parked = Vector(host.State(), Octane);
         host.Do("key U down");
@@ -251,7 +259,8 @@ public class JobTests
         host.Do("set lobby on");
         host.Do("set drive on");
         host.Wait(0.5);
-        host.Do("press smallPad");
+        // The 65th pad is refused: a roster carries at most 64, and one more faulted the host.
+        for (var i = 0; i < 65; i++) host.Do("press smallPad");
         driver.Wait(2);
         driver.Do("key W down");
         driver.Wait(1.5);
@@ -262,6 +271,7 @@ public class JobTests
         Assert.Contains("pad pos=", seen);
         var played = host.State();
         Assert.Equal(2, Cars(played));
+        Assert.Equal(64, Regex.Matches(played, "^pad pos=", RegexOptions.Multiline).Count);
         Assert.True(Vector(played, "beetle owner=1").z > 4, played);
         Near(Vector(seen, "beetle owner=1"), Vector(played, "beetle owner=1"), 0.5f);
 
