@@ -82,11 +82,11 @@ internal static class Protocol
                     Write(w, c.State, c.Full);
                 }
                 w.Write((byte)pads.Length);
-                foreach (var p2 in pads)
+                foreach (var pad in pads)
                 {
-                    if (!p2.Valid) throw new InvalidDataException();
-                    w.Write(p2.Cooldown);
-                    w.Write((byte)p2.Flags);
+                    if (!pad.Valid) throw new InvalidDataException();
+                    w.Write(pad.Cooldown);
+                    w.Write((byte)pad.Flags);
                 }
                 w.Write((byte)balls.Length);
                 foreach (var ball in balls)
@@ -164,14 +164,14 @@ internal static class Protocol
                 case PacketKind.Hello:
                     var p = r.ReadByte();
                     if (p > 5) return false;
-                    result = new(kind, p, 0, default!);
+                    result = new(kind, p, 0, default);
                     break;
                 case PacketKind.Input:
-                    var recovery = r.ReadUInt64();
+                    var inputGeneration = r.ReadUInt64();
                     var count = r.ReadByte();
                     // Input batches hold 1 to 6 frames, the same range ValidInputs enforces on
                     // encode.
-                    if (recovery == 0 || count is < 1 or > 6) return false;
+                    if (inputGeneration == 0 || count is < 1 or > 6) return false;
                     var decoded = new PredictedInput[count];
                     for (var i = 0; i < count; i++)
                     {
@@ -182,7 +182,7 @@ internal static class Protocol
                     if (!ValidInputs(decoded)) return false;
                     // The newest frame's sequence and controls also fill the packet's single-input
                     // fields.
-                    result = new(kind, 0, decoded[^1].Sequence, decoded[^1].Controls, 0, false, null, null, 0, SnapshotRole.Correction, null, recovery, decoded);
+                    result = new(kind, 0, decoded[^1].Sequence, decoded[^1].Controls, 0, false, null, null, 0, SnapshotRole.Correction, null, inputGeneration, decoded);
                     break;
                 case PacketKind.Snapshot:
                     // Snapshots larger than the unreliable budget are rejected even if their
@@ -211,7 +211,7 @@ internal static class Protocol
                         if (full > 1 || appliedTicks > 12) return false;
                         var state = full == 1 ? ReadCar(r) : ReadVisual(r);
                         // A packet may not repeat a car's owner or object id.
-                        if (!state.Valid || preset > 5 || !owners.Add(netObject) || !objects.Add(owner)) return false;
+                        if (!state.Valid || preset > 5 || !owners.Add(owner) || !objects.Add(netObject)) return false;
                         cars[i] = new(owner, netObject, preset, acknowledged, state, full == 1, appliedTicks);
                     }
                     var np = r.ReadByte();
@@ -237,47 +237,47 @@ internal static class Protocol
                     // Role rules are checked after all bytes are read, so size and duplicate
                     // errors are caught first.
                     if (!ValidSnapshot(role, cars, pads)) return false;
-                    result = new(kind, 0, 0, default!, tick, unlimited == 1, cars, pads, revision, role, Balls: balls);
+                    result = new(kind, 0, 0, default, tick, unlimited == 1, cars, pads, revision, role, Balls: balls);
                     break;
                 case PacketKind.Roster:
                     var rosterRevision = r.ReadUInt64();
                     var enabled = r.ReadByte();
                     var allowReset = r.ReadByte();
-                    var count2 = r.ReadByte();
-                    if (enabled > 1 || allowReset > 1 || count2 > MaximumCars) return false;
-                    var cars2 = new CarIdentity[count2];
-                    var owners2 = new HashSet<ulong>();
-                    var objects2 = new HashSet<ulong>();
-                    for (var i = 0; i < count2; i++)
+                    var carCount = r.ReadByte();
+                    if (enabled > 1 || allowReset > 1 || carCount > MaximumCars) return false;
+                    var rosterCars = new CarIdentity[carCount];
+                    var rosterOwners = new HashSet<ulong>();
+                    var rosterObjects = new HashSet<ulong>();
+                    for (var i = 0; i < carCount; i++)
                     {
                         var owner = r.ReadUInt64();
                         var netObject = r.ReadUInt64();
-                        var car = r.ReadByte();
+                        var preset = r.ReadByte();
                         var generation = r.ReadUInt64();
-                        if (car > 5 || generation == 0 || !owners2.Add(owner) || !objects2.Add(netObject)) return false;
-                        cars2[i] = new(owner, netObject, car, generation);
+                        if (preset > 5 || generation == 0 || !rosterOwners.Add(owner) || !rosterObjects.Add(netObject)) return false;
+                        rosterCars[i] = new(owner, netObject, preset, generation);
                     }
                     var padCount = r.ReadByte();
                     if (padCount > 64) return false;
-                    var pads2 = new PadState[padCount];
+                    var rosterPads = new PadState[padCount];
                     for (var i = 0; i < padCount; i++)
                     {
                         var position = Read3(r);
                         var flags = r.ReadByte();
                         // Only the roster flag bit 2 is accepted on the wire.
                         if (flags is not (0 or 2)) return false;
-                        pads2[i] = new() { Position = position, Flags = flags | 1u };
-                        if (!pads2[i].Valid) return false;
+                        rosterPads[i] = new() { Position = position, Flags = flags | 1u };
+                        if (!rosterPads[i].Valid) return false;
                     }
-                    result = new(kind, 0, 0, default!, 0, false, null, null, 0,
-                        SnapshotRole.Correction, new(rosterRevision, enabled == 1, cars2, pads2, allowReset == 1));
+                    result = new(kind, 0, 0, default, 0, false, null, null, 0,
+                        SnapshotRole.Correction, new(rosterRevision, enabled == 1, rosterCars, rosterPads, allowReset == 1));
                     break;
                 case PacketKind.Leave:
                 case PacketKind.Rejected:
                 case PacketKind.Observe:
                 case PacketKind.Refill:
                 case PacketKind.Reset:
-                    result = new(kind, 0, 0, default!, 0, false, null, null, 0, SnapshotRole.Correction, null); break;
+                    result = new(kind, 0, 0, default, 0, false, null, null, 0, SnapshotRole.Correction, null); break;
                 default: return false;
             }
             // Any bytes left over after the body make the whole packet invalid.
@@ -367,7 +367,7 @@ internal static class Protocol
     private static void Write(BinaryWriter w, Controls c)
     {
         w.Write(c.Throttle); w.Write(c.Steer); w.Write(c.Pitch); w.Write(c.Yaw);
-        w.Write(c.Roll); w.Write((byte)c.Jump); w.Write((byte)c.Boost); w.Write((byte)c.Handbrake);
+        w.Write(c.Roll); w.Write(c.Jump); w.Write(c.Boost); w.Write(c.Handbrake);
     }
     private static Controls ReadControls(BinaryReader r) => new()
     {

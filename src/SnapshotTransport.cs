@@ -23,7 +23,7 @@ internal static class SnapshotTransport
         // A recipient with no car of its own gets a pads-only snapshot with no cars or balls,
         // because ValidSnapshot forbids cars in that role.
         var local = cars.FirstOrDefault(c => c.Owner == owner);
-        return new(PacketKind.Snapshot, 0, 0, default!, tick, unlimited,
+        return new(PacketKind.Snapshot, 0, 0, default, tick, unlimited,
             local == default ? [] : [local with { Full = true }], pads, revision,
             local == default ? SnapshotRole.Pads : SnapshotRole.Correction,
             // Dense information belongs with the recipient-local car. Bundling
@@ -42,7 +42,7 @@ internal static class SnapshotTransport
         // Every other car is delivered exactly once at the bounded visual
         // cadence.
         foreach (var chunk in cars.Where(c => c.Owner != recipient).Chunk(Protocol.VisualCarsPerPacket))
-            yield return new(PacketKind.Snapshot, 0, 0, default!, tick, false,
+            yield return new(PacketKind.Snapshot, 0, 0, default, tick, false,
                 chunk.Select(c => c with { Full = false, Acknowledged = 0 }).ToArray(), null,
                 revision, SnapshotRole.Visuals);
     }
