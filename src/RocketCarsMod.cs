@@ -103,11 +103,11 @@ namespace BeetleballRocketCars {
                 if (collider.TryCast<BoxCollider>() is BoxCollider box) {
                     // Box half-sizes are swizzled into RocketSim axis order (Z, X, Y) and scaled
                     // by 100. For example, a 1×2×3 box at unit scale becomes (150, 50, 100).
-                    Vector3 halfViewSize = box.size * 0.5f;
+                    Vector3 halfSize = box.size * 0.5f;
                     shapes.Add(new() { Pose = Relative(box.transform, box.center, box.transform.rotation), Kind = 0, HalfSize = new F3(
-                        Mathf.Abs(halfViewSize.z * scale.z) * 100f,
-                        Mathf.Abs(halfViewSize.x * scale.x) * 100f,
-                        Mathf.Abs(halfViewSize.y * scale.y) * 100f) });
+                        Mathf.Abs(halfSize.z * scale.z) * 100f,
+                        Mathf.Abs(halfSize.x * scale.x) * 100f,
+                        Mathf.Abs(halfSize.y * scale.y) * 100f) });
                 } else if (collider.TryCast<SphereCollider>() is SphereCollider sphere) {
                     // A sphere under non-uniform scale is enlarged to the largest absolute scale
                     // axis, so the proxy never comes out smaller than the visual.
@@ -529,7 +529,6 @@ namespace BeetleballRocketCars {
         private readonly Dictionary<ulong, DungBall> balls = new();
         private double accumulator;
         private const string Page = "landavan.rocketcars";
-        private const string RpcName = "landavan.rocketcars.v5";
         private bool faulted;
         private CustomMessagingManager? boundMessaging;
         private static RocketCarsMod? instance;
@@ -692,7 +691,7 @@ namespace BeetleballRocketCars {
                 }
                 input = ReadDrivingControls();
                 if (network.IsHost && Local is AvatarLease hostCar) { hostCar.Input = input; hostCar.LastInputTime = now; }
-                if (Local is AvatarLease privateCar) status = $"{CarVisual.Names[privateCar.Preset]} · boost {privateCar.Last.Boost:F0} · {Units.ToUnity(privateCar.Last.Body.Velocity, 100f).magnitude * 3.6f:F0} km/h · {cars.Count} cars";
+                if (Local is AvatarLease localCar) status = $"{CarVisual.Names[localCar.Preset]} · boost {localCar.Last.Boost:F0} · {Units.ToUnity(localCar.Last.Body.Velocity, 100f).magnitude * 3.6f:F0} km/h · {cars.Count} cars";
             } catch (Exception error) { Fault(error); }
         }
         private void Bind() {
@@ -702,7 +701,7 @@ namespace BeetleballRocketCars {
             // are ignored.
             handler = (CustomMessagingManager.HandleNamedMessageDelegate)new Action<ulong, FastBufferReader>((sender, reader) => { if (connection.IsCurrent(bindingGeneration)) Receive(sender, reader); });
             boundMessaging = messaging;
-            messaging.RegisterNamedMessageHandler(RpcName, handler); nextHello = 0;
+            messaging.RegisterNamedMessageHandler(Protocol.Channel, handler); nextHello = 0;
         }
         private void Handle(ulong sender, Packet p, float now) {
             if (network == null) return;
@@ -711,7 +710,7 @@ namespace BeetleballRocketCars {
                 // Observe removes the sender's car but still sends the roster.
                 if (p.Kind is PacketKind.Hello or PacketKind.Observe) { if (!actors.ContainsKey(sender)) return; peers[sender] = now; if (p.Kind == PacketKind.Observe) { Remove(sender); SendRoster(sender); return; } if (!lobby!.Value) { SendPacket(sender, new Packet(PacketKind.Rejected)); return; } EnsureCar(sender, p.Preset, now); SendRoster(sender); }
                 else if (p.Kind == PacketKind.Leave) { Remove(sender); peers.Remove(sender); }
-                else if (p.Kind == PacketKind.Input && cars.TryGetValue(sender, out AvatarLease? input)) { if (p.Generation != input.Generation) return; if (input.Commands.Accept(p.Inputs)) input.LastInputTime = now; }
+                else if (p.Kind == PacketKind.Input && cars.TryGetValue(sender, out AvatarLease? car)) { if (p.Generation != car.Generation) return; if (car.Commands.Accept(p.Inputs)) car.LastInputTime = now; }
                 else if ((p.Kind == PacketKind.Refill || p.Kind == PacketKind.Reset) && lobby!.Value && allowDriverReset!.Value && cars.TryGetValue(sender, out AvatarLease? reset) && now - reset.LastResetTime >= 2f) { reset.LastResetTime = now; ResetCar(reset, p.Kind == PacketKind.Reset); }
             } else if (sender == NetworkManager.ServerClientId) { if (p.Kind == PacketKind.Rejected) { RemoveLocal(); status = "The host has not enabled Rocket Cars. Normal beetle control remains available."; } else HandleClientState(p, now); }
         }
@@ -725,7 +724,7 @@ namespace BeetleballRocketCars {
                 world = candidate; accumulator = 0;
                 // Pads saved before the last world was torn down are restored on the host. Flag
                 // bit 2 marks a large pad.
-                if (network?.IsHost == true) foreach (PadState pad in savedPads) { PadState current = pad; Native.Check(Native.rc_pad_add(world.Handle, current.Position, (current.Flags & 2u) == 0 ? 0 : 1)); }
+                if (network?.IsHost == true) foreach (PadState pad in savedPads) Native.Check(Native.rc_pad_add(world.Handle, pad.Position, (pad.Flags & 2u) == 0 ? 0 : 1));
                 LoggerInstance.Msg($"Imported {imported} arena colliders into RocketSim.");
             } catch { world = null; candidate.Dispose(); throw; }
         }
@@ -736,7 +735,7 @@ namespace BeetleballRocketCars {
             if (cars.TryGetValue(owner, out AvatarLease? existing) && existing.Preset != selected) Remove(owner, true);
             if (cars.TryGetValue(owner, out existing)) { existing.LastHelloTime = now; return; }
             // At most 16 cars are allowed.
-            if (cars.Count >= 16) return;
+            if (cars.Count >= Protocol.MaximumCars) return;
             EnsureWorld();
             if (actor.BallHandling?.HeldBall != null) { status = "Release the held ball before switching to a car."; return; }
             // Saved state is reused only if the actor is the same network object that was switched
@@ -873,11 +872,11 @@ namespace BeetleballRocketCars {
             fixed (byte* source = bytes) writer.WriteBytesSafe(source, bytes.Length);
             // Unreliable car datagrams may not exceed 900 bytes. Going over throws and faults the
             // mod rather than sending.
-            if ((p.Kind == PacketKind.Input || p.Kind == PacketKind.Snapshot) && bytes.Length > 900) throw new System.IO.InvalidDataException("Car datagram exceeds the transport budget.");
+            if ((p.Kind == PacketKind.Input || p.Kind == PacketKind.Snapshot) && bytes.Length > Protocol.MaximumUnreliableBytes) throw new System.IO.InvalidDataException("Car datagram exceeds the transport budget.");
             // Input and snapshots go unreliably. Other packets go reliably in sequence, and those
             // over 1000 bytes are fragmented.
             NetworkDelivery delivery = p.Kind is PacketKind.Input or PacketKind.Snapshot ? NetworkDelivery.Unreliable : bytes.Length > 1000 ? NetworkDelivery.ReliableFragmentedSequenced : NetworkDelivery.ReliableSequenced;
-            network.CustomMessagingManager.SendNamedMessage(RpcName, to, writer, delivery);
+            network.CustomMessagingManager.SendNamedMessage(Protocol.Channel, to, writer, delivery);
         }
         private void ResetLocal(bool upright) {
             AvatarLease? car = Local; if (car == null || world == null) { status = "Drive a car before using refill/reset."; return; }
@@ -937,7 +936,7 @@ namespace BeetleballRocketCars {
         /// Every counter is reset, because ticks, revisions and generations only make sense within
         /// one connection.
         /// </summary>
-        private void Unbind() { connection.End(); CustomMessagingManager? oldMessaging = boundMessaging; boundMessaging = null; if (oldMessaging != null && handler != null) { try { oldMessaging.UnregisterNamedMessageHandler(RpcName); } catch {} } handler = null; RestoreBatch restore = new(); restore.Run(StopCars); savedPads = Array.Empty<PadState>(); peers.Clear(); inbox.Clear(); actors.Clear(); receivedSnapshot = false; lastRemoteTick = 0; tick = 0; hostRoster = null; hostRosterRevision = 0; remoteRoster.Clear(); inputGeneration = 0; nextCarGeneration = 0; nextSnapshot = nextVisuals = predictedTick = 0; nextScan = nextHello = lastSnapshot = 0; inputSequence = 0; input = default; remoteUnlimited = false; mappedControls = default; controlEdges.Clear(); restore.ThrowIfFailed(); }
+        private void Unbind() { connection.End(); CustomMessagingManager? oldMessaging = boundMessaging; boundMessaging = null; if (oldMessaging != null && handler != null) { try { oldMessaging.UnregisterNamedMessageHandler(Protocol.Channel); } catch {} } handler = null; RestoreBatch restore = new(); restore.Run(StopCars); savedPads = Array.Empty<PadState>(); peers.Clear(); inbox.Clear(); actors.Clear(); receivedSnapshot = false; lastRemoteTick = 0; tick = 0; hostRoster = null; hostRosterRevision = 0; remoteRoster.Clear(); inputGeneration = 0; nextCarGeneration = 0; nextSnapshot = nextVisuals = predictedTick = 0; nextScan = nextHello = lastSnapshot = 0; inputSequence = 0; input = default; remoteUnlimited = false; mappedControls = default; controlEdges.Clear(); restore.ThrowIfFailed(); }
         /// <summary>
         /// A fault turns off both toggles and tries to restore the beetles. A failure during
         /// restore is only logged.
