@@ -140,9 +140,9 @@ internal static class CarVisual
                 mount.AddComponent<MeshRenderer>().sharedMaterials = dieciMaterials!;
                 continue;
             }
-            var pad = Piece(root, "Wheel " + wheel, PrimitiveType.Cylinder, mountPosition, new(radius * 2, 0.055f, radius * 2));
-            pad.transform.localRotation = Quaternion.Euler(0, 0, 90);
-            pad.GetComponent<Renderer>().sharedMaterial = tire;
+            var cylinder = Piece(root, "Wheel " + wheel, PrimitiveType.Cylinder, mountPosition, new(radius * 2, 0.055f, radius * 2));
+            cylinder.transform.localRotation = Quaternion.Euler(0, 0, 90);
+            cylinder.GetComponent<Renderer>().sharedMaterial = tire;
         }
         // Update finds this piece by the name "Boost", so renaming it breaks the flame toggle.
         var boost = Piece(root, "Boost", PrimitiveType.Cylinder, new(0, 0.12f, -0.7f), new(0.12f, 0.35f, 0.12f));
@@ -241,14 +241,14 @@ internal static class CarVisual
 
     static GameObject Piece(GameObject parent, string name, PrimitiveType type, Vector3 position, Vector3 scale)
     {
-        var g = GameObject.CreatePrimitive(type);
-        g.name = name;
-        g.transform.SetParent(parent.transform, false);
-        g.transform.localPosition = position;
-        g.transform.localScale = scale;
-        if (g.GetComponent<Collider>() is { } collider)
+        var piece = GameObject.CreatePrimitive(type);
+        piece.name = name;
+        piece.transform.SetParent(parent.transform, false);
+        piece.transform.localPosition = position;
+        piece.transform.localScale = scale;
+        if (piece.GetComponent<Collider>() is { } collider)
             UnityEngine.Object.Destroy(collider);
-        return g;
+        return piece;
     }
 
     internal static void Update(GameObject root, CarState state, int preset)
@@ -270,12 +270,12 @@ internal static class CarVisual
         {
             var wheel = root.transform.Find("Wheel " + index);
             if (wheel == null) continue;
-            var local2 = Units.ToUnity(index < 2 ? config.Front : config.Rear);
-            local2.x *= index % 2 == 0 ? 1 : -1;
+            var mountPosition = Units.ToUnity(index < 2 ? config.Front : config.Rear);
+            mountPosition.x *= index % 2 == 0 ? 1 : -1;
             // Suspension travel is divided by 100, the same scale applied to the wheel radius in
             // Create.
-            local2.y -= state.Suspension.At(index) / 100;
-            wheel.localPosition = local2;
+            mountPosition.y -= state.Suspension.At(index) / 100;
+            wheel.localPosition = mountPosition;
             var steer = Quaternion.Euler(0, state.Steering.At(index) * Mathf.Rad2Deg, 0);
             var radius = index < 2 ? config.FrontRadius : config.RearRadius;
             var angle = (float)(position / radius * Mathf.Rad2Deg % 360);

@@ -123,8 +123,8 @@ internal sealed class ChaseCamera : IDisposable
     /// Fields are cleared before any restore runs so a failing restore cannot leave stale
     /// references. Each restore runs separately, and the failures are raised together afterwards.
     /// </summary>
-    public void Dispose() { var b = new RestoreBatch(); var s = source; var comp = camera; var br = brain; var vcam = virtualCamera; brain = null; virtualCamera = null; source = null; camera = null; init = false; swivelYaw = 0; swivelPitch = 0;
-        b.Run(() => { if (s != null) s.enabled = enabled; }); b.Run(() => { if (comp != null) comp.fieldOfView = fieldOfView; }); b.Run(() => { if (br != null) br.enabled = brainEnabled; }); b.Run(() => { if (vcam != null) vcam.enabled = virtualEnabled; }); b.ThrowIfFailed(); }
+    public void Dispose() { var restore = new RestoreBatch(); var oldSource = source; var oldCamera = camera; var oldBrain = brain; var oldVirtualCamera = virtualCamera; brain = null; virtualCamera = null; source = null; camera = null; init = false; swivelYaw = 0; swivelPitch = 0;
+        restore.Run(() => { if (oldSource != null) oldSource.enabled = enabled; }); restore.Run(() => { if (oldCamera != null) oldCamera.fieldOfView = fieldOfView; }); restore.Run(() => { if (oldBrain != null) oldBrain.enabled = brainEnabled; }); restore.Run(() => { if (oldVirtualCamera != null) oldVirtualCamera.enabled = virtualEnabled; }); restore.ThrowIfFailed(); }
     Unity.Cinemachine.CinemachineBrain? brain; Unity.Cinemachine.CinemachineCamera? virtualCamera;
     bool brainEnabled, virtualEnabled; float swivelYaw, swivelPitch;
 }

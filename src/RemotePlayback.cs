@@ -83,7 +83,7 @@ internal sealed class RemotePlayback
         var latest = newest.State;
         var extrapolated = latest.Body;
         // Bounded constant-velocity prediction covers a late frame.
-        var seconds = (float)Math.Min(12, Math.Max(0, target - newest.Tick)) / 120f;
+        var seconds = (float)Math.Min(MaximumExtrapolationTicks, Math.Max(0, target - newest.Tick)) / 120f;
         extrapolated.Position = new(extrapolated.Position.X + extrapolated.Velocity.X * seconds,
             extrapolated.Position.Y + extrapolated.Velocity.Y * seconds,
             extrapolated.Position.Z + extrapolated.Velocity.Z * seconds);
